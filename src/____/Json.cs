@@ -165,7 +165,7 @@ namespace Talvira
             return Str(o[key]);
         }
 
-        public static int GetInt(Dictionary<string, object> o, string key, int def)
+        public static int GetInt(Dictionary<string, object> o, string key, int def = 0)
         {
             if (o == null || !o.ContainsKey(key)) return def;
             object v = o[key];

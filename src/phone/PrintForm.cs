@@ -4,7 +4,7 @@ using System.Drawing.Imaging;
 using System.Drawing.Printing;
 using System.Windows.Forms;
 using System.Collections.Generic;
-using PrintEngine;
+using static Talvira.PrintEngine;
 
 namespace Talvira
 {

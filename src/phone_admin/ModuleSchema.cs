@@ -135,4 +135,55 @@ namespace Talvira
             return v.ToString("0." + new string('0', Decimals), CultureInfo.InvariantCulture);
         }
     }
+    //一个名册的字段定义，来自服务器 schema 接口；增删、分组、导出这些能力由 ModuleRoute 决定。
+    public sealed class ModuleInfo
+    {
+        public string Key = "";
+        public string Label = "";
+        public string SearchHint = "";
+        public string CountUnit = "";
+        public string GroupUnit = "";
+        public List<FieldDef> Fields = new List<FieldDef>();
+        public List<FilterDef> Filters = new List<FilterDef>();
+        public List<StatDef> Summary = new List<StatDef>();        //分组视图的统计项
+        public List<StatDef> DetailSummary = new List<StatDef>();  //明细视图的统计项
+        private readonly List<string> _defaultColumns = new List<string>();
+
+        public string Script { get { return ModuleRoute.Script(Key); } }
+        public bool CanAdd { get { return ModuleRoute.CanAdd(Key); } }
+        public bool CanDelete { get { return ModuleRoute.CanDelete(Key); } }
+        public bool HasGroupView { get { return ModuleRoute.HasGroupView(Key); } }
+        public string ExportAct { get { return ModuleRoute.ExportAct(Key); } }
+
+        public FieldDef Field(string name)
+        {
+            foreach (FieldDef f in Fields) if (f.Name == name) return f;
+            return null;
+        }
+
+        //没有指定默认列时，显示全部字段
+        public List<string> DefaultColumns()
+        {
+            List<string> list = new List<string>(_defaultColumns);
+            if (list.Count == 0) foreach (FieldDef f in Fields) list.Add(f.Name);
+            return list;
+        }
+
+        public static ModuleInfo From(Dictionary<string, object> o)
+        {
+            ModuleInfo m = new ModuleInfo();
+            m.Key = Json.Get(o, "key");
+            m.Label = Json.Get(o, "label");
+            m.SearchHint = Json.Get(o, "search_hint");
+            m.CountUnit = Json.Get(o, "count_unit");
+            m.GroupUnit = Json.Get(o, "group_unit");
+            if (m.CountUnit == "") m.CountUnit = "条";
+            foreach (object x in Json.SubArr(o, "fields")) m.Fields.Add(FieldDef.From(Json.Obj(x)));
+            foreach (object x in Json.SubArr(o, "filters")) m.Filters.Add(FilterDef.From(Json.Obj(x)));
+            foreach (object x in Json.SubArr(o, "summary")) m.Summary.Add(StatDef.From(Json.Obj(x)));
+            foreach (object x in Json.SubArr(o, "detail_summary")) m.DetailSummary.Add(StatDef.From(Json.Obj(x)));
+            foreach (object x in Json.SubArr(o, "default_columns")) m._defaultColumns.Add(Json.Str(x));
+            return m;
+        }
+    }
 }

@@ -125,11 +125,11 @@ namespace Talvira
             _pwd.UseSystemPasswordChar = true;
             body.Controls.Add(_pwd);
 
-            _rememberUser = 造勾("", 34);
+            _rememberUser = 造勾("记住账号", 34);
             body.Controls.Add(_rememberUser);
-            _rememberPwd = 造勾("", 130);
+            _rememberPwd = 造勾("记住密码", 130);
             body.Controls.Add(_rememberPwd);
-            _remember = 造勾("", 226);
+            _remember = 造勾("记住服务器", 226);
             body.Controls.Add(_remember);
 
             _selfSigned = new CheckBox();

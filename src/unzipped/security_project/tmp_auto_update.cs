@@ -42,7 +42,7 @@ namespace Talvira
 
             public bool 是新版
             {
-                get { return 已发布 && 序号 > 算序号(AppVer.Current); }
+                get { return 已发布 && 序号 > 算序号(Api.Version); }
             }
         }
 
@@ -127,12 +127,12 @@ namespace Talvira
             }
             if (v == null || !v.已发布)
             {
-                if (手动) Ui.Info("服务端还没有发布新版本。\r\n\r\n当前版本：v" + AppVer.Current);
+                if (手动) Ui.Info("服务端还没有发布新版本。\r\n\r\n当前版本：v" + Api.Version);
                 return;
             }
             if (!v.是新版)
             {
-                if (手动) Ui.Info("已经是最新版本（v" + AppVer.Current + "），无需升级。");
+                if (手动) Ui.Info("已经是最新版本（v" + Api.Version + "），无需升级。");
                 return;
             }
             提示升级(v);
@@ -141,7 +141,7 @@ namespace Talvira
         private static void 提示升级(版本信息 v)
         {
             var sb = new StringBuilder();
-            sb.Append("发现新版本 v").Append(v.版本号).Append("（当前 v").Append(AppVer.Current).Append("）");
+            sb.Append("发现新版本 v").Append(v.版本号).Append("（当前 v").Append(Api.Version).Append("）");
             if (v.更新说明.Trim() != "") sb.Append("\r\n\r\n更新内容：\r\n").Append(v.更新说明.Trim());
             if (v.字节数 > 0) sb.Append("\r\n\r\n安装包大小：").Append(化大小(v.字节数));
             if (v.强制)
@@ -238,7 +238,7 @@ namespace Talvira
                 try
                 {
                     var 请求 = (HttpWebRequest)WebRequest.Create(_地址);
-                    请求.UserAgent = "TalviraDesktop/" + AppVer.Current;
+                    请求.UserAgent = "TalviraDesktop/" + Api.Version;
                     请求.Timeout = 20000;
                     请求.ReadWriteTimeout = 60000;
                     请求.KeepAlive = false;
