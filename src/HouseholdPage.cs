@@ -203,9 +203,10 @@ namespace Talvira {
 
                     combo.Items.Clear();
                     if (key == "village_group") combo.Items.Add(new SelectOption { Value = "", Text = "全部小组" });
-                    var 选项 = new List<SelectOption>();
-                    foreach (var o in Json.SubArr(m, "options")) Option.Add(选项, o);
-                    foreach (var o in 选项) combo.Items.Add(o);
+                    foreach (var o in Json.SubArr(m, "options")) {
+                        var om = Json.Obj(o);
+                        combo.Items.Add(new SelectOption { Value = Json.Get(om, "value"), Text = Json.Get(om, "text") });
+                    }
                     if (combo.Items.Count == 0) combo.Items.Add(new SelectOption { Value = "", Text = "全部" });
                     combo.SelectedIndex = 0;
 

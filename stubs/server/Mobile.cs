@@ -145,7 +145,7 @@ namespace TalviraStub
             return new JObject { ["site_id"] = site["id"], ["site_name"] = site["name"] };
         }
 
-        // 名册的字段定义；下拉选项从数据字典（dict）和默认参数（param）里现取
+        // 名册的字段定义；下拉选项从数据字典（dict）和默认参数（param）里现取，状态筛选带上「全部」
         static object Schema(Ctx c)
         {
             string key = c.Arg("module");
@@ -159,7 +159,7 @@ namespace TalviraStub
                     if (f["dict"] != null || f["param"] != null)
                     {
                         JArray opts = Options.Of(c, f["dict"] != null ? "dict" : "param", Db.Str(f["dict"] ?? f["param"]));
-                        if (part == "filters" && Db.Str(f["type"]) != "text") opts.Insert(0, "全部");
+                        if (part == "filters" && Db.Str(f["key"]) == "status") opts.Insert(0, new JObject { ["value"] = "全部", ["text"] = "全部" });
                         f["options"] = opts;
                     }
             return s;
@@ -243,7 +243,7 @@ namespace TalviraStub
                     .OrderBy(d => (int?)d["sort_order"] ?? 0).ThenBy(d => (int)d["id"])
                     .Select(d => new JObject { ["value"] = d["value"], ["text"] = Db.Str(d["label"]) == "" ? d["value"] : d["label"] }));
             return new JArray(Db.Rows("params").Where(p => Db.Str(p["type"]) == type && (int?)p["site_id"] == c.SiteId)
-                .OrderBy(p => (int?)p["sort_order"] ?? 0).ThenBy(p => (int)p["id"]).Select(p => p["value"]));
+                .OrderBy(p => (int?)p["sort_order"] ?? 0).ThenBy(p => (int)p["id"]).Select(p => new JObject { ["value"] = p["value"], ["text"] = p["value"] }));
         }
     }
 }

@@ -319,7 +319,11 @@ namespace Talvira
                     else if (key == "status") box = _personStatus;
                     if (box == null) continue;
                     List<SelectOption> rb = new List<SelectOption>();
-                    foreach (object opt in Json.SubArr(o, "options")) Option.Add(rb, opt);
+                    foreach (object opt in Json.SubArr(o, "options"))
+                    {
+                        Dictionary<string, object> m = Json.Obj(opt);
+                        rb.Add(new SelectOption { Value = Json.Get(m, "value"), Text = Json.Get(m, "text") });
+                    }
                     box.Items.Clear();
                     foreach (SelectOption x in 补空档(rb)) box.Items.Add(x);
                     box.SelectedIndex = 0;

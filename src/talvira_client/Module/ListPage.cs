@@ -99,7 +99,7 @@ namespace Talvira
                     // 自己的下拉里明确带了「全部」就不再加；
                     // 状态这类下拉不加「全部」，否则会出现两个「全部」。
                     bool hasAll = false;
-                    foreach (SelectOption o in f.Options) { if (o.Value == "" || o.Value == "全部") { hasAll = true; break; } }
+                    foreach (SelectOption o in f.Options) { if (o.Value == "") { hasAll = true; break; } }
                     if (!hasAll && f.Key != "status") fu.Combo.Items.Add(new SelectOption { Value = "", Text = "全部" });
                     foreach (SelectOption o in f.Options) fu.Combo.Items.Add(o);
                     回到出厂(fu.Combo, f);
