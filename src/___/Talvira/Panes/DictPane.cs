@@ -371,6 +371,7 @@ namespace Talvira
     {
         public readonly Dictionary<string, string> Args = new Dictionary<string, string>();
         private readonly bool _新建;
+        private readonly int _id;
         private readonly TileCombo _type = new TileCombo();
         private readonly TextBox _code = new TextBox();
         private readonly TextBox _name = new TextBox();
@@ -383,6 +384,7 @@ namespace Talvira
             List<Dictionary<string, object>> types)
         {
             _新建 = 新建;
+            _id = row == null ? 0 : Json.GetInt(row, "id", 0);
             Text = 新建 ? "新增字典项" : "编辑字典项";
             FormBorderStyle = FormBorderStyle.FixedDialog;
             StartPosition = FormStartPosition.CenterParent;
@@ -490,7 +492,7 @@ namespace Talvira
             { Ui.Warn("排序号要填数字（留空或填 0 都可以）。"); _sort.Focus(); return false; }
 
             Args.Clear();
-            Args["id"] = "0";
+            Args["id"] = _id.ToString();
             Args["dict_type"] = t;
             Args["dict_code"] = c;
             Args["dict_name"] = n;
