@@ -118,7 +118,7 @@ namespace Talvira
             return new List<StatDef>
             {
                 Mk("total", "备份份数", "份"),
-                Mk("size_all", "占用空间", "字节"),
+                Mk("size_all", "占用空间", ""),
                 Mk("keep", "自动保留", "份"),
             };
         }
