@@ -385,7 +385,8 @@ namespace Talvira {
             string 户号 = Json.Get(row, "household_no");
             if (户号 == "") return;
 
-            var f = new AlbumForm("整户相册 —— 户号 " + 户号, new List<object>(), true, null);
+            var f = new AlbumForm("整户相册 —— 户号 " + 户号, new List<object>(), true,
+                delegate(object s, EventArgs e) { Ui.Run(delegate { ((AlbumForm)s).SetRows(PhotoBook.Flat(Api.I.PhotoHousehold(户号).Map())); }); });
             bool ok = Ui.Run(delegate {
                 f.SetRows(PhotoBook.Flat(Api.I.PhotoHousehold(户号).Map()));
             });

@@ -88,6 +88,17 @@ namespace Talvira.Tests
             Assert.Equal(2, Json.SubArr(r, "people").Count);
             Assert.Equal(3, PhotoBook.Flat(r).Count);
             Assert.Equal(2, PhotoBook.Of(r, "410101199001010033").Count);
+
+            // 整户相册窗：窗口显示前后台已取回的缩略图，显示后都贴上
+            using (AlbumForm f = new AlbumForm("整户相册 —— 户号 PT-3", PhotoBook.Flat(r), false, null))
+            {
+                PhotoWall wall = Stub.Field<PhotoWall>(f, "_wall");
+                List<PhotoTile> tiles = Stub.Field<List<PhotoTile>>(wall, "_tiles");
+                for (int i = 0; i < 100 && tiles.Exists(t => Stub.Call(wall, "缓存里的", (int)t.Tag) == null); i++) System.Threading.Thread.Sleep(50);
+                f.Show();
+                Application.DoEvents();
+                Assert.All(tiles, t => Assert.NotNull(Stub.Field<PictureBox>(t, "_pic").Image));
+            }
         }
 
         // 筛选：关键字（姓名／身份证／户号／备注）、名册、户号，分页与总数

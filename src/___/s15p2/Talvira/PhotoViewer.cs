@@ -179,6 +179,13 @@ namespace Talvira
             catch (Exception) { }
         }
 
+        // 窗口还没显示（句柄没建）时取回的图贴不上：句柄建好后从缓存补贴
+        protected override void OnHandleCreated(EventArgs e)
+        {
+            base.OnHandleCreated(e);
+            foreach (PhotoTile t in _tiles) { Image img = t.Tag == null ? null : 缓存里的((int)t.Tag); if (img != null) t.SetImage(img); }
+        }
+
         // ---- 选中 ----
         private void Pick(PhotoTile tile)
         {

@@ -336,7 +336,8 @@ namespace Talvira
                 return;
             }
 
-            AlbumForm win = new AlbumForm("整户相册 —— 户号 " + hh, new List<object>(), true, null);
+            AlbumForm win = new AlbumForm("整户相册 —— 户号 " + hh, new List<object>(), true,
+                delegate(object s, EventArgs e) { Ui.Run(delegate { ((AlbumForm)s).SetRows(PhotoBook.Flat(Api.I.PhotoHousehold(hh).Map())); }); });
             bool done = Ui.Run(delegate
             {
                 Dictionary<string, object> r = Api.I.PhotoHousehold(hh).Map();
