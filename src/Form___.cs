@@ -10,6 +10,7 @@ namespace Talvira
     {
         private readonly bool _新建;
         private readonly bool _主站;
+        private readonly int _id;
         private readonly TextBox _name = new TextBox();
         private readonly TextBox _code = new TextBox();
         private readonly TextBox _domain = new TextBox();
@@ -23,6 +24,7 @@ namespace Talvira
         {
             _新建 = 新建;
             _主站 = row != null && Json.GetInt(row, "is_main", 0) == 1;
+            _id = row == null ? 0 : Json.GetInt(row, "id", 0);
             Text = 新建 ? "新增分站（村）" : "编辑分站（村）";
             FormBorderStyle = FormBorderStyle.FixedDialog;
             StartPosition = FormStartPosition.CenterParent;
@@ -132,7 +134,7 @@ namespace Talvira
             int n = 0;
             if (sort != "" && !int.TryParse(sort, out n)) { Ui.Warn("排序号要填数字。"); _sort.Focus(); return false; }
             Args.Clear();
-            Args["id"] = "0";
+            Args["id"] = _新建 ? "0" : _id.ToString();
             Args["name"] = name;
             Args["code"] = code;
             Args["domain"] = _domain.Text.Trim();
