@@ -20,10 +20,10 @@ namespace Talvira.Tests
         static string Id() { return "41010119800101" + ++_n; }
         static string Uid() { return Guid.NewGuid().ToString("N").Substring(0, 6); }
 
-        static JObject Person(string table, string name, string group, string extra = null)
+        static JObject Person(string table, string name, string group, string crop = null)
         {
             JObject r = new JObject { ["site_id"] = Site(), ["name"] = name, ["id_card"] = Id(), ["gender"] = "男", ["village_group"] = group };
-            if (extra != null) r["crop"] = extra;
+            if (crop != null) r["crop"] = crop;
             return Db.Insert(table, r);
         }
 

@@ -18,9 +18,8 @@ namespace TalviraStub
         // 解析过、还没确认入库的一份表格
         sealed class Pending
         {
-            public string Module = "", FileName = "";
+            public string Module = "";
             public int SiteId, Total;
-            public List<string> Fields = new List<string>();                    // 表头里有的字段
             public List<KeyValuePair<int, JObject>> Rows = new List<KeyValuePair<int, JObject>>();  // 行号 → 通过校验的记录
             public List<JObject> Errors = new List<JObject>();
         }
@@ -92,7 +91,8 @@ namespace TalviraStub
             }
             using (MemoryStream ms = new MemoryStream())
             {
-                MiniExcel.SaveAs(ms, new List<Dictionary<string, object>> { note, head }, printHeader: false, sheetName: Db.Str(m["label"]));
+                MiniExcel.SaveAs(ms, new List<Dictionary<string, object>> { note, head }, printHeader: false, sheetName: Db.Str(m["label"]),
+                    configuration: new MiniExcelLibs.OpenXml.OpenXmlConfiguration { FreezeRowCount = 2, AutoFilter = false });
                 return Reply.File(ms.ToArray(), Db.Str(m["label"]) + "导入模板.xlsx");
             }
         }
@@ -151,7 +151,7 @@ namespace TalviraStub
             foreach (JObject f in fs.Where(f => (int?)f["required"] == 1))
                 if (!cols.ContainsValue(Db.Str(f["field"]))) throw new Fail("表格里缺少必填的一栏「" + Db.Str(f["title"]) + "」");
 
-            Pending p = new Pending { Module = key, SiteId = c.SiteId, FileName = file.FileName, Fields = cols.Values.ToList() };
+            Pending p = new Pending { Module = key, SiteId = c.SiteId };
             JArray preview = new JArray();
             HashSet<string> have = new HashSet<string>(RowsOf(c, key).Select(r => Db.Str(r["id_card"])).Where(s => s != ""));
             for (int i = headerIdx + 1; i < rows.Count; i++)
@@ -186,7 +186,7 @@ namespace TalviraStub
             _暂存[token] = p;
             return new JObject
             {
-                ["token"] = token, ["file_name"] = file.FileName, ["sheet"] = sheet, ["header_row"] = headerIdx + 1,
+                ["token"] = token, ["sheet"] = sheet, ["header_row"] = headerIdx + 1,
                 ["total"] = p.Total, ["valid"] = p.Rows.Count, ["error"] = p.Errors.Count,
                 ["preview_cols"] = new JArray(fs.Where(f => cols.ContainsValue(Db.Str(f["field"]))).Select(f => new JObject { ["field"] = f["field"], ["title"] = f["title"] })),
                 ["preview"] = preview, ["errors"] = new JArray(p.Errors.Take(200)),
@@ -227,7 +227,7 @@ namespace TalviraStub
             }
             Db.Save(table);
             string label = Db.Str(m["label"]);
-            c.Log(label, "导入", "从「" + p.FileName + "」导入" + label + "：新增 " + add + "，更新 " + upd + "，跳过 " + skip + "，失败 " + p.Errors.Count);
+            c.Log(label, "导入", "批量导入" + label + "：新增 " + add + "，更新 " + upd + "，跳过 " + skip + "，失败 " + p.Errors.Count);
             return new JObject
             {
                 ["add"] = add, ["update"] = upd, ["skip"] = skip, ["failed"] = p.Errors.Count, ["detail"] = new JArray(p.Errors),

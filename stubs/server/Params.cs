@@ -37,7 +37,7 @@ namespace TalviraStub
         }
 
         // 本站名册里用到这个值的记录
-        static List<JObject> UsedBy(Ctx c, string type, string value, string field = null)
+        static List<JObject> UsedBy(Ctx c, string type, string value)
         {
             List<JObject> r = new List<JObject>();
             foreach (string[] u in Uses().Where(u => u[2] == type))
@@ -59,7 +59,7 @@ namespace TalviraStub
             {
                 string[] first = uses.FirstOrDefault(u => u[2] == type);
                 string label = first == null || first[3] == "" ? type : first[3];
-                List<string> where = uses.Where(u => u[2] == type).Select(u => Db.Rows("modules").Where(m => Import.TableOf(Db.Str(m["key"])) == u[0]).Select(m => Db.Str(m["label"])).FirstOrDefault() ?? u[0]).Distinct().ToList();
+                List<string> where = Db.Rows("modules").Where(m => (m["schema"]?["fields"] as JArray ?? new JArray()).Any(f => Db.Str(f["param"]) == type)).Select(m => Db.Str(m["label"])).ToList();
                 JArray items = new JArray(OfType(c, type).OrderBy(p => (int?)p["sort_order"] ?? 0).ThenBy(p => (int)p["id"]).Select(p => new JObject
                 {
                     ["id"] = p["id"], ["value"] = p["value"], ["sort"] = p["sort_order"] ?? 0,
@@ -68,7 +68,8 @@ namespace TalviraStub
                 groups.Add(new JObject
                 {
                     ["type"] = type, ["label"] = label, ["items"] = items,
-                    ["desc"] = where.Count == 0 ? "" : "「" + label + "」的候选值，用在：" + string.Join("、", where) + "。",
+                    ["desc"] = "「" + label + "」一栏的下拉候选值。",
+                    ["hint"] = where.Count == 0 ? "" : "用在：" + string.Join("、", where),
                 });
             }
             JObject site = Db.Find("sites", c.SiteId);

@@ -39,6 +39,14 @@ namespace TalviraStub
                     Item("male", "男", vs.Count(v => Db.Str(v["gender"]) == "男"), "人"),
                     Item("female", "女", vs.Count(v => Db.Str(v["gender"]) == "女"), "人")),
             });
+            string[] 段 = { "0-17岁", "18-35岁", "36-59岁", "60-79岁", "80岁以上" };
+            int[] 下限 = { 0, 18, 36, 60, 80 };
+            List<int> ages = vs.Select(v => Mobile.AgeOf(v)).Where(a => a != null).Select(a => a.Value).ToList();
+            groups.Add(new JObject
+            {
+                ["title"] = "年龄结构",
+                ["items"] = new JArray(段.Select((t, i) => Item("age" + i, t, ages.Count(a => a >= 下限[i] && (i == 段.Length - 1 || a < 下限[i + 1])), "人"))),
+            });
             groups.Add(new JObject
             {
                 ["title"] = "各村民小组人数",
