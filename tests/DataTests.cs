@@ -145,10 +145,17 @@ namespace Talvira.Tests
             List<IDictionary<string, object>> tpl = MiniExcel.Query(new MemoryStream(Api.I.ImportTemplateBytes(module)), false).Cast<IDictionary<string, object>>().ToList();
             List<Dictionary<string, object>> rows = tpl.Select(r => new Dictionary<string, object>(r)).ToList();
             List<string> cols = tpl[1].Keys.ToList();
+            ModuleInfo mi = ModuleInfo.From(Api.I.Schema(module));
+            string[] keys = { "name", "id_card", "gender", "village_group" };   // 每人依次给这几列；其余必填列填第一个选项
             foreach (string[] p in people)
             {
                 Dictionary<string, object> r = new Dictionary<string, object>();
-                for (int i = 0; i < cols.Count; i++) r[cols[i]] = i < p.Length ? p[i] : "";
+                foreach (string col in cols)
+                {
+                    FieldDef f = mi.Fields.FirstOrDefault(x => x.Title == Convert.ToString(tpl[1][col]).TrimStart('*'));
+                    int k = f == null ? -1 : Array.IndexOf(keys, f.Name);
+                    r[col] = k >= 0 ? (k < p.Length ? p[k] : "") : f != null && f.Required ? (f.HasOptions ? f.Options[0].Value : "1") : "";
+                }
                 rows.Add(r);
             }
             string path = Path.Combine(Path.GetTempPath(), "imp-" + Uid() + ".xlsx");
