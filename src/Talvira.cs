@@ -152,7 +152,7 @@ namespace Talvira
             void 加列(string name, string title, int 宽)
             {
                 DataGridViewTextBoxColumn c = new DataGridViewTextBoxColumn();
-                c.Name = name; c.HeaderText = title; c.Width = 宽; c.ReadOnly = true;
+                c.Name = name; c.HeaderText = title; c.Width = Math.Max(宽, c.MinimumWidth); c.ReadOnly = true;
                 _grid.Columns.Add(c);
             }
 

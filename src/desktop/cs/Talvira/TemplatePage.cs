@@ -218,7 +218,7 @@ namespace Talvira
             DataGridViewTextBoxColumn c = new DataGridViewTextBoxColumn();
             c.Name = name;
             c.HeaderText = title;
-            c.Width = 宽;
+            c.Width = Math.Max(宽, c.MinimumWidth);   // Mono 下低于最小宽度会抛异常
             c.ReadOnly = true;
             c.SortMode = DataGridViewColumnSortMode.NotSortable;
             _grid.Columns.Add(c);
