@@ -31,7 +31,7 @@ namespace Talvira
             {
                 g.Clear(Color.White);
                 g.ScaleTransform(zoom, zoom);
-                g.PageUnit = GraphicsUnit.Point;
+                g.PageUnit = GraphicsUnit.Pixel; g.ScaleTransform(g.DpiX / 72f, g.DpiY / 72f);   // 1 单位 = 1pt（Mono 的 Point 页单位下文字不换算）
                 PrintEngine.DrawPage(g, doc, lay, page, true);
             }
             return b;
@@ -43,7 +43,7 @@ namespace Talvira
             using (Bitmap m = new Bitmap(10, 10))
             using (Graphics g = Graphics.FromImage(m))
             {
-                g.PageUnit = GraphicsUnit.Point;
+                g.PageUnit = GraphicsUnit.Pixel; g.ScaleTransform(g.DpiX / 72f, g.DpiY / 72f);   // 1 单位 = 1pt（Mono 的 Point 页单位下文字不换算）
                 return PrintEngine.Build(g, doc, true);
             }
         }

@@ -375,8 +375,8 @@ namespace Talvira
         {
             if (pt < 1) pt = 1;
             FontStyle style = bold ? FontStyle.Bold : FontStyle.Regular;
-            try { return new Font(name, pt, style, GraphicsUnit.Point); }
-            catch (Exception) { return new Font(FontFamily.GenericSerif, pt, style, GraphicsUnit.Point); }
+            try { return new Font(name, pt, style, GraphicsUnit.World); }
+            catch (Exception) { return new Font(FontFamily.GenericSerif, pt, style, GraphicsUnit.World); }
         }
 
         /// <summary>追加一条单行落款指令；空文本不占行。</summary>

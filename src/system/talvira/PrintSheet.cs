@@ -24,7 +24,7 @@ namespace Talvira
             using (Bitmap b = new Bitmap(10, 10))
             using (Graphics g = Graphics.FromImage(b))
             {
-                g.PageUnit = GraphicsUnit.Point;
+                g.PageUnit = GraphicsUnit.Pixel; g.ScaleTransform(g.DpiX / 72f, g.DpiY / 72f);   // 1 单位 = 1pt（Mono 的 Point 页单位下文字不换算）
                 _lay = PrintEngine.Build(g, Doc, true);
             }
         }
@@ -48,7 +48,7 @@ namespace Talvira
         {
             base.OnPrintPage(e);
             Graphics g = e.Graphics;
-            g.PageUnit = GraphicsUnit.Point;
+            g.PageUnit = GraphicsUnit.Pixel; g.ScaleTransform(g.DpiX / 72f, g.DpiY / 72f);   // 1 单位 = 1pt（Mono 的 Point 页单位下文字不换算）
             g.TranslateTransform(0, 0);
 
             int page = 已打页数 + 1;
