@@ -282,7 +282,11 @@ namespace Talvira.Tests
             Func<Dictionary<string, object>> pd = () => Api.I.TemplatePrintData(id, "blank", 0, null);
             设置("print_font_size", null); 设置("print_sign_gap_lines", null);
             Dictionary<string, object> lay = Json.Sub(pd(), "layout");
-            Assert.Equal(new[] { 20, 40, 35, 20, 2, 80 }, new[] { "字号", "行高", "标题字号", "落款字号", "落款间距", "间距像素" }.Select(k => Json.GetInt(lay, k, 0)));
+            // 没有设置行时：系统参数给的默认（system.php 的定义），再没有就用编辑器写明的本村默认
+            Func<string, int, int, int> 默 = (k, def, min) => { int v; return int.TryParse(TalviraStub.SystemActs.Setting(1, k), out v) && v >= min ? v : def; };
+            int 字号 = 默("print_font_size", 20, 1), 行高 = 默("print_line_height", 40, 1), 间距 = 默("print_sign_gap_lines", 2, 0);
+            Assert.Equal(new[] { 字号, 行高, 默("print_title_font_size", 35, 1), 默("print_sign_font_size", 字号, 1), 间距, 间距 * 行高 },
+                new[] { "字号", "行高", "标题字号", "落款字号", "落款间距", "间距像素" }.Select(k => Json.GetInt(lay, k, 0)));
             设置("print_font_size", "18"); 设置("print_sign_gap_lines", "0"); 设置("village_name", "幸福村"); 设置("sign_name", "幸福村村委会");
             Dictionary<string, object> r = pd();
             Assert.Equal(18, Json.GetInt(Json.Sub(r, "layout"), "字号", 0));
