@@ -43,16 +43,6 @@ namespace Talvira.Tests
             if (value != null) TalviraStub.Db.Insert("settings", new JObject { ["site_id"] = 1, ["key"] = key, ["value"] = value });
         }
 
-        // 编辑器先取 system.php settings_get scope=print（另一位同事在写）；还没答时测试里先给一组空的打印设置
-        static void 打印设置()
-        {
-            try { Api.I.SettingsGet("print"); return; } catch (ApiException) { }
-            FieldInfo f = typeof(TalviraStub.Server).GetField("脚本", BindingFlags.NonPublic | BindingFlags.Static);
-            Dictionary<string, Func<TalviraStub.Ctx, object>> m = (Dictionary<string, Func<TalviraStub.Ctx, object>>)f.GetValue(null);
-            Func<TalviraStub.Ctx, object> old = m["system"];
-            m["system"] = c => c.Act == "settings_get" ? new JObject { ["groups"] = new JArray() } : old(c);
-        }
-
         // 19：从名册一行「打印证明」：选模板窗列出启用的模板，选定后套打窗带出这个村民
         [Fact]
         public void 打印证明_选模板后套打窗填好村民的值()
@@ -112,7 +102,6 @@ namespace Talvira.Tests
         [Fact]
         public void 编辑器新增模板并标出字段()
         {
-            打印设置();
             设置("sign_name", "幸福村村民委员会");
             using (TemplateEditorForm f = new TemplateEditorForm(0, new List<SelectOption> { new SelectOption { Value = "证明", Text = "证明" } }))
             {
