@@ -258,6 +258,8 @@ namespace Talvira.Tests
             Assert.Equal("壹仟贰佰叁拾肆元伍角", PrintEngine.AmountToChinese("1234.5"));
             Assert.Equal("壹仟零伍元零柒分", PrintEngine.AmountToChinese("1005.07"));
             Assert.Equal("壹拾万零伍佰元整", PrintEngine.AmountToChinese("100500"));
+            Assert.Equal("壹亿元整", PrintEngine.AmountToChinese("100000000"));
+            Assert.Equal("壹亿零伍佰元整", PrintEngine.AmountToChinese("100000500"));
             Assert.Equal("叁角", PrintEngine.AmountToChinese("0.295"));
             Assert.Equal("", PrintEngine.AmountToChinese("-3"));
             Assert.Equal("", PrintEngine.AmountToChinese("十块"));

@@ -90,7 +90,7 @@ namespace Talvira
                         if (pos == 4 || pos == 8)
                         {
                             while (sb.Length > 0 && sb[sb.Length - 1] == '零') sb.Length = sb.Length - 1;
-                            sb.Append(单位[pos + 2]); zeroFlag = false;
+                            if (!sb.ToString().EndsWith("亿")) sb.Append(单位[pos + 2]); zeroFlag = false;
                         }
                     }
                     else
