@@ -180,6 +180,8 @@ namespace Talvira.Tests
                 Stub.Field<TileCombo>(p, "_view").SelectedIndex = 1;
                 Assert.Equal(new[] { "2" }, 列(g, "plots"));
                 Assert.Equal(new[] { "48.00" }, 列(g, "premium_total"));
+                StatCard 首张 = Stub.Field<List<StatCard>>(Stub.Field<StatStrip>(p, "_stats"), "_cards")[0];
+                Assert.Equal("投保人数", Stub.Field<Label>(首张, "_title").Text);   // 汇总视图换成汇总的统计项
 
                 byte[] x = Api.I.DataExportBytes("insurance", "export", (Dictionary<string, string>)Stub.Call(p, "BuildQuery"));
                 Assert.Equal(new[] { "P1", "P2" }, 读表(x).Select(r => (string)r["地块编码"]));

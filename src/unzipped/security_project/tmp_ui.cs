@@ -124,9 +124,13 @@ namespace Talvira
             重算高度();
         }
 
+        private string _口径 = "";
+
         private void Ensure(List<StatDef> defs)
         {
-            if (_cards.Count == defs.Count) return;
+            var 口径 = string.Join("|", defs.ConvertAll(d => d.Label + "/" + d.Unit).ToArray());
+            if (_cards.Count == defs.Count && 口径 == _口径) return;
+            _口径 = 口径;
             foreach (var c in _cards)
             {
                 Controls.Remove(c);
