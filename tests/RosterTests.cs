@@ -161,7 +161,7 @@ namespace Talvira.Tests
             存("insurance_wheat", "crop", "小麦", "year", "2023", "name", "保险戊", "id_card", 戊, "insured_mu", "1");
             存("insurance_wheat", "crop", "小麦", "year", "2024", "name", "保险戊", "id_card", 戊, "plot_code", "P1", "insured_mu", "2.5", "premium_total", "30", "premium_farmer", "6");
             存("insurance_wheat", "crop", "小麦", "year", "2024", "name", "保险戊", "id_card", 戊, "plot_code", "P2", "insured_mu", "1.5", "premium_total", "18", "premium_farmer", "3.6");
-            存("insurance_corn", "crop", "玉米", "year", "2024", "name", "保险戊", "id_card", 戊, "insured_mu", "9");
+            int 玉米 = 存("insurance_corn", "crop", "玉米", "year", "2024", "name", "保险戊", "id_card", 戊, "insured_mu", "9");
             using (MainForm mf = Stub.OpenMain())
             {
                 FarmPage p = 开<FarmPage>(mf, "小麦保险投保清单");
@@ -185,6 +185,8 @@ namespace Talvira.Tests
 
                 byte[] x = Api.I.DataExportBytes("insurance", "export", (Dictionary<string, string>)Stub.Call(p, "BuildQuery"));
                 Assert.Equal(new[] { "P1", "P2" }, 读表(x).Select(r => (string)r["地块编码"]));
+                Api.I.DataDelete("insurance_corn", 玉米);   // 删除不带 crop，操作日志仍记到玉米那一册
+                lock (TalviraStub.Db.Lock) Assert.Equal("玉米保险投保清单", (string)TalviraStub.Db.Rows("logs").Last()["module"]);
             }
         }
 

@@ -270,7 +270,9 @@ namespace TalviraStub
             List<JObject> rows = ids.Select(id => Db.Find(t, id)).Where(r => r != null && (int?)r["site_id"] == c.SiteId).ToList();
             if (rows.Count == 0) throw new Fail(ids.Count > 1 ? "请先选中要删除的记录" : "这条记录不存在或已被删除");
             Db.Delete(t, r => rows.Contains(r));
-            c.Log(Db.Str(Module(ModuleKey(c))["label"]), ids.Count > 1 ? "批量删除" : "删除",
+            // 删除时客户端不带 crop：保险按记录自己的农作物记到哪一册
+            string key = t == "insurance" && Db.Str(rows[0]["crop"]) == "玉米" ? "insurance_corn" : ModuleKey(c);
+            c.Log(Db.Str(Module(key)["label"]), ids.Count > 1 ? "批量删除" : "删除",
                 "删除了 " + string.Join("、", rows.Select(r => "「" + Db.Str(r["name"]) + "」")));
             return Reply.Ok(null, "已删除 " + rows.Count + " 条");
         }
