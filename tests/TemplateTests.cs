@@ -110,6 +110,10 @@ namespace Talvira.Tests
                 Stub.Field<TextBox>(f, "_name").Text = "测试新模板";
                 Stub.Field<TileCombo>(f, "_cat").SelectedIndex = 1;
                 RichTextBox body = Stub.Field<RichTextBox>(f, "_content");
+                f.Show();                                                        // 折行要等窗口显示出来
+                body.Text = string.Concat(Enumerable.Repeat("兹证明{{姓名}}，", 12));   // 一行放不下，要折行
+                Stub.Call(f, "刷新正文高亮");
+                Assert.Equal(0, body.GetLineFromCharIndex(9));                   // 标色的字段后面不另起一行（Mono）
                 body.Text = "兹证明{{姓名}}住{{住址}}。";
                 Stub.Call(f, "刷新正文高亮");
                 Assert.Contains("共使用 2 个占位字段：姓名、住址", Stub.Field<Label>(f, "_contentTip").Text);

@@ -380,6 +380,8 @@ namespace Talvira
                     if (认得) { if (!用得上.Contains(名)) 用得上.Add(名); }
                     else if (!对不上.Contains(名)) 对不上.Add(名);
                 }
+                // Mono 改色后只从那一行往下重新折行，前面已折开的行并不回去：关开一次自动换行，整篇重排
+                _content.WordWrap = false; _content.WordWrap = true;
                 _content.Select(位置, 选长);
                 _content.ScrollToCaret();
                 写正文提示(用得上, 对不上);
