@@ -220,6 +220,7 @@ namespace Talvira.Tests
             using (PrintForm pf = new PrintForm(id, "blank", 0))
             {
                 Assert.Equal("", Stub.Field<Dictionary<string, string>>(pf, "_values")["日期"]);   // 不打印当天日期的模板：日期留手写
+                Assert.InRange(Stub.Field<PictureBox>(pf, "_paper").Right, 1, Stub.Field<Panel>(pf, "_previewHost").ClientSize.Width);   // 纸居中放在预览区里
                 Stub.Field<TileCombo>(pf, "_sourceBox").SelectedIndex = 1;
                 Stub.Field<TileInput>(pf, "_search").Text = "套打乙";
                 Stub.Call(pf, "SearchPeople");

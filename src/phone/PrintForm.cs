@@ -527,6 +527,7 @@ namespace Talvira
             var bmp = Paper.Render(_doc, lay, 1, zoom);
             var old = _paper.Image;
             _paper.Image = bmp;
+            _paper.Size = bmp.Size;     // Mono 的 AutoSize 要等下次布局才跟上新图，摆纸要用的是这张的大小
             _lastZoom = zoom;
             if (old != null) old.Dispose();
             摆纸();
