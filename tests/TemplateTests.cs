@@ -278,6 +278,7 @@ namespace Talvira.Tests
             Func<Dictionary<string, object>> pd = () => Api.I.TemplatePrintData(id, "blank", 0, null);
             设置("print_font_size", null); 设置("print_sign_gap_lines", null);
             Dictionary<string, object> lay = Json.Sub(pd(), "layout");
+            Assert.Equal("仿宋", Json.Get(Json.Sub(pd(), "template"), "font_family"));   // 和编辑器写明的「沿用默认（仿宋）」、它的纸面预览一致
             // 没有设置行时：系统参数给的默认（system.php 的定义），再没有就用编辑器写明的本村默认
             Func<string, int, int, int> 默 = (k, def, min) => { int v; return int.TryParse(TalviraStub.SystemActs.Setting(1, k), out v) && v >= min ? v : def; };
             int 字号 = 默("print_font_size", 20, 1), 行高 = 默("print_line_height", 40, 1), 间距 = 默("print_sign_gap_lines", 2, 0);
