@@ -94,6 +94,10 @@ namespace Talvira.Tests
                 Assert.Equal("村民会议通知", (string)g.Rows[0].Cells[1].Value);
                 Assert.Equal(1, g.Rows.Count);
                 Assert.Contains("出厂内置", (string)g.Rows[0].Cells[6].Value);
+                Dictionary<string, string> m = 表(id); m["id"] = "0"; m["name"] = "统计用副本"; Api.I.TemplateSave(m);
+                p.RefreshData();                                                                   // 统计条跟着刷新
+                Assert.Contains("模板共 " + Api.I.TemplateList(Api.A("limit", "500")).Count + " 个", Stub.Field<Label>(p, "_statLabel").Text);
+                Api.I.TemplateDelete(模板("统计用副本"));
             }
             finally { Api.I.TemplateToggle(id); mf.Dispose(); }
         }

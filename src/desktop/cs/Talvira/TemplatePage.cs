@@ -249,10 +249,10 @@ namespace Talvira
                     "is_builtin", 来源, "page", "1", "limit", "500"));
                 rows = r.Rows(); total = r.Count;
 
+                var opt = Api.I.TemplateOptions();          // 统计条每次跟着刷新；分类只在头一次装进下拉
+                var st = Json.Sub(opt, "stats");
                 if (_cats.Count == 0)
                 {
-                    var opt = Api.I.TemplateOptions();
-                    var st = Json.Sub(opt, "stats");
                     foreach (object c in Json.SubArr(opt, "category"))
                     {
                         var co = Json.Obj(c);
@@ -260,16 +260,16 @@ namespace Talvira
                         _cats.Add(o);
                         _cat.Items.Add(o);
                     }
-                    string mu = "";
-                    List<object> most = Json.SubArr(st, "most_used");
-                    if (most.Count > 0)
-                    {
-                        var m = Json.Obj(most[0]);
-                        mu = "　打印最多：" + Json.Get(m, "name") + "（" + Json.GetInt(m, "use_count", 0) + " 次）";
-                    }
-                    统计 = "模板共 " + Json.GetInt(st, "total", 0) + " 个　出厂内置 "
-                        + Json.GetInt(st, "builtin", 0) + " 个　村级自定义 " + Json.GetInt(st, "custom", 0) + " 个" + mu;
                 }
+                string mu = "";
+                List<object> most = Json.SubArr(st, "most_used");
+                if (most.Count > 0)
+                {
+                    var m = Json.Obj(most[0]);
+                    mu = "　打印最多：" + Json.Get(m, "name") + "（" + Json.GetInt(m, "use_count", 0) + " 次）";
+                }
+                统计 = "模板共 " + Json.GetInt(st, "total", 0) + " 个　出厂内置 "
+                    + Json.GetInt(st, "builtin", 0) + " 个　村级自定义 " + Json.GetInt(st, "custom", 0) + " 个" + mu;
             });
             if (!ok) return;
 
