@@ -94,6 +94,10 @@ namespace Talvira.Tests
                 Assert.Equal("村民会议通知", (string)g.Rows[0].Cells[1].Value);
                 Assert.Equal(1, g.Rows.Count);
                 Assert.Contains("出厂内置", (string)g.Rows[0].Cells[6].Value);
+                Dictionary<string, string> m = 表(id); m["id"] = "0"; m["name"] = "统计用副本"; Api.I.TemplateSave(m);
+                p.RefreshData();                                                                   // 统计条跟着刷新
+                Assert.Contains("模板共 " + Api.I.TemplateList(Api.A("limit", "500")).Count + " 个", Stub.Field<Label>(p, "_statLabel").Text);
+                Api.I.TemplateDelete(模板("统计用副本"));
             }
             finally { Api.I.TemplateToggle(id); mf.Dispose(); }
         }
@@ -110,6 +114,10 @@ namespace Talvira.Tests
                 Stub.Field<TextBox>(f, "_name").Text = "测试新模板";
                 Stub.Field<TileCombo>(f, "_cat").SelectedIndex = 1;
                 RichTextBox body = Stub.Field<RichTextBox>(f, "_content");
+                f.Show();                                                        // 折行要等窗口显示出来
+                body.Text = string.Concat(Enumerable.Repeat("兹证明{{姓名}}，", 12));   // 一行放不下，要折行
+                Stub.Call(f, "刷新正文高亮");
+                Assert.Equal(0, body.GetLineFromCharIndex(9));                   // 标色的字段后面不另起一行（Mono）
                 body.Text = "兹证明{{姓名}}住{{住址}}。";
                 Stub.Call(f, "刷新正文高亮");
                 Assert.Contains("共使用 2 个占位字段：姓名、住址", Stub.Field<Label>(f, "_contentTip").Text);
@@ -216,6 +224,7 @@ namespace Talvira.Tests
             using (PrintForm pf = new PrintForm(id, "blank", 0))
             {
                 Assert.Equal("", Stub.Field<Dictionary<string, string>>(pf, "_values")["日期"]);   // 不打印当天日期的模板：日期留手写
+                Assert.InRange(Stub.Field<PictureBox>(pf, "_paper").Right, 1, Stub.Field<Panel>(pf, "_previewHost").ClientSize.Width);   // 纸居中放在预览区里
                 Stub.Field<TileCombo>(pf, "_sourceBox").SelectedIndex = 1;
                 Stub.Field<TileInput>(pf, "_search").Text = "套打乙";
                 Stub.Call(pf, "SearchPeople");
@@ -273,6 +282,7 @@ namespace Talvira.Tests
             Func<Dictionary<string, object>> pd = () => Api.I.TemplatePrintData(id, "blank", 0, null);
             设置("print_font_size", null); 设置("print_sign_gap_lines", null);
             Dictionary<string, object> lay = Json.Sub(pd(), "layout");
+            Assert.Equal("仿宋", Json.Get(Json.Sub(pd(), "template"), "font_family"));   // 和编辑器写明的「沿用默认（仿宋）」、它的纸面预览一致
             // 没有设置行时：系统参数给的默认（system.php 的定义），再没有就用编辑器写明的本村默认
             Func<string, int, int, int> 默 = (k, def, min) => { int v; return int.TryParse(TalviraStub.SystemActs.Setting(1, k), out v) && v >= min ? v : def; };
             int 字号 = 默("print_font_size", 20, 1), 行高 = 默("print_line_height", 40, 1), 间距 = 默("print_sign_gap_lines", 2, 0);
