@@ -304,7 +304,7 @@ namespace Talvira
             right.Dock = DockStyle.Right;
             right.FlowDirection = FlowDirection.RightToLeft;
             right.WrapContents = false;
-            right.Width = 400;
+            right.Width = 480;   // 每页下拉最窄 120，400 放不下整行
             right.Padding = new Padding(0, 11, 14, 0);
             right.BackColor = Ui.CardBg;
             Controls.Add(right);

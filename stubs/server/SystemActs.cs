@@ -326,8 +326,9 @@ namespace TalviraStub
 
         static readonly Dictionary<string, string> 分类名 = new Dictionary<string, string>
         {
-            { "gender", "性别" }, { "nation", "民族" }, { "education", "文化程度" }, { "political", "政治面貌" }, { "marital", "婚姻状况" },
-            { "relation", "与户主关系" }, { "party_status", "党员状态" }, { "disability_type", "残疾类别" }, { "disability_level", "残疾等级" },
+            { "gender", "性别" }, { "person_status", "人员状态" }, { "relation", "与户主关系" }, { "party_status", "党员身份" }, { "party_state", "党籍状态" },
+            { "retired_type", "退役类别" }, { "roster_status", "在册状态" }, { "welfare_main", "保障类别" }, { "welfare_sub", "保障细类" },
+            { "welfare_grade", "保障档次" }, { "supply_mode", "供养方式" }, { "disability_type", "残疾类别" }, { "disability_level", "残疾等级" }, { "bank_type", "发卡银行" },
         };
 
         static string TypeLabel(string t) { string s; return 分类名.TryGetValue(t, out s) ? s : t; }

@@ -393,20 +393,21 @@ namespace Talvira
                 f.StartPosition = FormStartPosition.CenterParent;
                 f.MinimizeBox = false;
                 f.MaximizeBox = false;
-                f.ClientSize = new Size(380, 150);
+                int 多出 = Math.Max(0, TextRenderer.MeasureText(label, FBody, new Size(340, 0), TextFormatFlags.WordBreak).Height - 20);   // 提示折成几行，标签就留几行高
+                f.ClientSize = new Size(380, 150 + 多出);
                 f.Font = FBody;
                 f.BackColor = CardBg;
                 Label lb = new Label();
-                lb.Text = label; lb.Left = 20; lb.Top = 22; lb.Width = 340; lb.Height = 20;
+                lb.Text = label; lb.Left = 20; lb.Top = 22; lb.Width = 340; lb.Height = 20 + 多出;
                 lb.ForeColor = TextMain;
                 f.Controls.Add(lb);
                 TextBox tb = new TextBox();
-                tb.Text = value; tb.Left = 20; tb.Top = 46; tb.Width = 340;
+                tb.Text = value; tb.Left = 20; tb.Top = 46 + 多出; tb.Width = 340;
                 f.Controls.Add(tb);
                 Button ok = Button("确定", true);
                 Button no = Button("取消", false);
-                ok.Left = 194; ok.Top = 92; ok.Width = 76; ok.DialogResult = DialogResult.OK;
-                no.Left = 284; no.Top = 92; no.Width = 76; no.DialogResult = DialogResult.Cancel;
+                ok.Left = 194; ok.Top = 92 + 多出; ok.Width = 76; ok.DialogResult = DialogResult.OK;
+                no.Left = 284; no.Top = 92 + 多出; no.Width = 76; no.DialogResult = DialogResult.Cancel;
                 f.Controls.Add(ok); f.Controls.Add(no);
                 f.AcceptButton = ok; f.CancelButton = no;
                 return f.ShowDialog() == DialogResult.OK ? tb.Text.Trim() : null;
