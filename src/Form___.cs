@@ -68,8 +68,8 @@ namespace Talvira
             var tip = Ui.Muted("识别码用小写字母开头（如 dongshan），2~30 位小写字母、数字或下划线；到期时间不勾选表示永不到期。");
             tip.Left = 20;
             tip.Top = y;
-            tip.MaximumSize = new Size(410, 0);
-            tip.AutoSize = true;
+            tip.AutoSize = false;   // Mono 的自动尺寸标签不按 MaximumSize 折行，按 410 宽量出两行的高度
+            tip.Size = tip.GetPreferredSize(new Size(410, 0));
             Controls.Add(tip);
 
             if (row != null) 预填(row);

@@ -79,6 +79,7 @@ namespace Talvira.Tests
             {
                 Control p = Pane(mf, 1);
                 Assert.Contains("系统管理员（当前账号）", Col(p, 1));
+                Assert.True(Stub.Field<PagerBar>(p, "_pager").PageSize.Left >= 0);   // 「每页」下拉整个露在翻页条里
                 Dictionary<string, string> a = A("id", "0", "username", "zhang", "realname", "张会计", "duty", "会计", "role", "普通管理员",
                     "site_id", "2", "phone", "13800000000", "status", "1", "remark", "", "password", "123");
                 Assert.Contains("不得少于 6 位", Err(() => Api.I.AdminSave(a)));
@@ -162,6 +163,7 @@ namespace Talvira.Tests
                 Api.I.DictSave(A("id", "0", "dict_type", "gender", "dict_code", "未知", "dict_name", "未说明", "dict_value", "", "sort_order", "9", "status", "1", "remark", ""));
                 Stub.Call(p, "RefreshData");
                 Assert.Contains(Stub.Field<List<Button>>(p, "_typeButtons"), b => b.Text.Contains("性别（3/3）"));
+                Assert.All(Stub.Field<List<Button>>(p, "_typeButtons"), b => Assert.DoesNotMatch("[a-z]", b.Text));   // 每个分类都显示中文名
                 DataGridViewRow row = Stub.Field<DataGridView>(p, "_grid").Rows.Cast<DataGridViewRow>().First(r => (string)r.Cells[2].Value == "未说明");
                 using (Form f = (Form)Activator.CreateInstance(typeof(DictPane).Assembly.GetType("Talvira.DictForm"), BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic,
                     null, new object[] { false, row.Tag, "", Stub.Field<List<Dictionary<string, object>>>(p, "_typeRows") }, null))
