@@ -68,8 +68,8 @@ namespace Talvira
             var tip = Ui.Muted("识别码用小写字母开头（如 dongshan），2~30 位小写字母、数字或下划线；到期时间不勾选表示永不到期。");
             tip.Left = 20;
             tip.Top = y;
-            tip.MaximumSize = new Size(410, 0);
-            tip.AutoSize = true;
+            tip.AutoSize = false;   // Mono 的自动尺寸标签不按 MaximumSize 折行，按 410 宽量出两行的高度
+            tip.Size = tip.GetPreferredSize(new Size(410, 0));
             Controls.Add(tip);
 
             if (row != null) 预填(row);
@@ -304,7 +304,7 @@ namespace Talvira
             right.Dock = DockStyle.Right;
             right.FlowDirection = FlowDirection.RightToLeft;
             right.WrapContents = false;
-            right.Width = 400;
+            right.Width = 480;   // 每页下拉最窄 120，400 放不下整行
             right.Padding = new Padding(0, 11, 14, 0);
             right.BackColor = Ui.CardBg;
             Controls.Add(right);
