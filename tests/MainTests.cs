@@ -109,6 +109,16 @@ namespace Talvira.Tests
         }
 
         [Fact]
+        public void 退出登录结束服务器上的令牌()
+        {
+            string 令牌 = Api.I.Cfg.Token;
+            Api.I.ServerLogout();
+            Assert.Equal("", AppConfig.Load().Token);
+            Api.I.Cfg.Token = 令牌;
+            Assert.Equal(401, Assert.Throws<ApiException>(() => Api.I.Me()).Code);
+        }
+
+        [Fact]
         public void 令牌失效时主窗关闭回到登录()
         {
             using (MainForm mf = Stub.OpenMain())
