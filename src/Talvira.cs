@@ -85,6 +85,8 @@ namespace Talvira
                 btns.BringToFront();
                 AcceptButton = ok;
                 CancelButton = cancel;
+                _kw.Enter += delegate { AcceptButton = null; };   // 关键字框里回车是查询，不进套打
+                _kw.Leave += delegate { AcceptButton = ok; };
 
                 Fetch();
             }

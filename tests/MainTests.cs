@@ -128,6 +128,15 @@ namespace Talvira.Tests
                 Assert.True(mf.SessionExpired);
                 Assert.Equal("", Api.I.Cfg.Token);
             }
+            Stub.Login("admin", "admin123");
+            using (MainForm mf = Stub.OpenMain())
+            {
+                Api.I.Cfg.Token = "no-such-token";
+                Ui.最后警告 = "";
+                Stub.Field<List<Button>>(mf, "_navButtons").First(b => b.Text == "党员名册").PerformClick();   // 开名册页时失效
+                Assert.True(mf.SessionExpired);
+                Assert.Equal("", Ui.最后警告);   // 主窗已关：不再弹「没能取到字段定义」，只剩回登录窗时的失效提示
+            }
         }
 
         [Fact]

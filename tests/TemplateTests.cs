@@ -239,8 +239,14 @@ namespace Talvira.Tests
                 m["body_font_size"] = Api.S(d.BodyFont); m["save_default"] = "1";
                 Api.I.TemplateSave(m);
                 Assert.Equal(26, Json.GetInt(Json.Sub(Api.I.TemplatePrintData(id, "blank", 0, null), "layout"), "字号", 0));
+                d.Content = string.Join("\r\n", Enumerable.Range(1, 30).Select(i => "第" + i + "段，" + new string('字', 50)));
                 using (PrintPreviewForm pv = new PrintPreviewForm(d, ""))
+                {
                     Assert.Equal(Paper.LayoutOf(d).Pages, Stub.Field<List<Bitmap>>(pv, "_pages").Count);
+                    List<Control> 旧页 = Stub.Field<FlowLayoutPanel>(pv, "_flow").Controls.Cast<Control>().ToList();
+                    Stub.Call(pv, "SetZoom", 0.5f);   // 缩小：多页时旧的每一页都撤下，不留拿着已释放位图的页
+                    Assert.True(旧页.Count >= 2 && 旧页.All(c => c.IsDisposed));
+                }
             }
             Api.I.TemplateRestoreBuiltin(id);
         }

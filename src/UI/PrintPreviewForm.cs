@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Printing;
+using System.Linq;
 using System.Windows.Forms;
 
 namespace Talvira
@@ -185,7 +186,7 @@ namespace Talvira
 
         private void ClearPages()
         {
-            foreach (Control c in _flow.Controls)
+            foreach (Control c in _flow.Controls.Cast<Control>().ToList())   // 先抄一份：Dispose 会把它从集合里拿走
             {
                 PictureBox q = c as PictureBox;
                 if (q != null) { q.Image = null; }

@@ -381,7 +381,7 @@ namespace Talvira
             ModuleInfo md = Schema(key);
             if (md == null)
             {
-                Ui.Warn("没能取到「" + title + "」的字段定义，请检查服务器版本是否太旧（需要支持名册元数据下发）。");
+                if (!SessionExpired) Ui.Warn("没能取到「" + title + "」的字段定义，请检查服务器版本是否太旧（需要支持名册元数据下发）。");
                 return null;
             }
             if (ModuleRoute.IsInsurance(key) || key == "land") return new FarmPage(md);

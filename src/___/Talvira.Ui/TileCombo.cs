@@ -227,7 +227,7 @@ namespace Talvira {
             if (上 < 屏幕.Top) 上 = 屏幕.Top;
             if (左 + Width > 屏幕.Right) 左 = 屏幕.Right - Width;
             列表.Location = new Point(左, 上);
-            列表.Size = new Size(Width, 高);
+            列表.ClientSize = new Size(Width, 高);   // Mono 给无边框窗也留一圈边框，按内框定高才放得下每一行
             列表.选中 = _sel;
             列表.关闭后 += delegate(int 结果) {
                 _开 = false;

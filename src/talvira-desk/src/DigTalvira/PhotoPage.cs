@@ -337,7 +337,7 @@ namespace Talvira
             }
 
             AlbumForm win = new AlbumForm("整户相册 —— 户号 " + hh, new List<object>(), true,
-                delegate(object s, EventArgs e) { Ui.Run(delegate { ((AlbumForm)s).SetRows(PhotoBook.Flat(Api.I.PhotoHousehold(hh).Map())); }); });
+                delegate(object s, EventArgs e) { Ui.Run(delegate { ((AlbumForm)s).SetRows(PhotoBook.Flat(Api.I.PhotoHousehold(hh).Map())); }); Fetch(_page); });
             bool done = Ui.Run(delegate
             {
                 Dictionary<string, object> r = Api.I.PhotoHousehold(hh).Map();
