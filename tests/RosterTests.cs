@@ -55,7 +55,7 @@ namespace Talvira.Tests
             string 张 = 身份证(1960);
             村民("列表甲户主", 张, "household_no", "L-001", "relation", "户主", "gender", "男");
             村民("列表甲妻", 身份证(1962), "household_no", "L-001", "relation", "配偶");
-            村民("列表甲子", 身份证(1990), "household_no", "L-001", "relation", "子");
+            int 子 = 村民("列表甲子", 身份证(1990), "household_no", "L-001", "relation", "子");
             存("party", "name", "列表甲户主", "id_card", 张, "party_status", "正式党员", "status", "正常");
             using (MainForm mf = Stub.OpenMain())
             {
@@ -71,6 +71,10 @@ namespace Talvira.Tests
                 Assert.Equal(new[] { "党员", "—" }, 列(g, "_flags"));
                 Stub.Call(p, "LoadPage", 2);
                 Assert.Equal(new[] { "列表甲子" }, 列(g, "name"));
+                Api.I.DataDelete("villager", 子);   // 删光末页：再取这一页得到新的末页
+                p.RefreshData();
+                Assert.Equal(new[] { "列表甲户主", "列表甲妻" }, 列(g, "name"));
+                Assert.EndsWith("第 1 / 1 页", Stub.Field<Label>(p, "_pageText").Text);
             }
         }
 
@@ -153,10 +157,31 @@ namespace Talvira.Tests
             }
         }
 
-        // 15. 保险：年度下拉（新的在前）、明细与统计、一人一行的汇总、导出
+        // 15. 保险：年度下拉（当年总在、新的在前）、明细与统计、一人一行的汇总、导出
         [Fact]
         public void 保险清单按年度列出统计汇总并导出()
         {
+            string 今年 = DateTime.Now.Year.ToString();
+            using (MainForm mf = Stub.OpenMain())
+            {
+                TileCombo year = Stub.Field<TileCombo>(开<FarmPage>(mf, "小麦保险投保清单"), "_year");
+                Assert.Equal(1, year.Items.Count);   // 还没有保单：只有当年，一项的下拉也要能展开、选中
+                Exception 错 = null;
+                System.Threading.ThreadExceptionEventHandler 记 = (s, e) => 错 = e.Exception;
+                Application.ThreadException += 记;
+                try
+                {
+                    Stub.Call(year, "展开");
+                    for (int i = 0; i < 5; i++) { Application.DoEvents(); System.Threading.Thread.Sleep(20); }
+                    ListBox 列表 = (ListBox)Application.OpenForms.OfType<弹出列表>().Single().Controls[0];
+                    Assert.True(列表.GetItemRectangle(0).Bottom <= 列表.ClientSize.Height);
+                    Stub.Call(列表, "OnClick", EventArgs.Empty);
+                    Assert.Null(错);
+                    Assert.Empty(Application.OpenForms.OfType<弹出列表>());
+                    Assert.Equal(今年, ((SelectOption)year.SelectedItem).Value);
+                }
+                finally { Application.ThreadException -= 记; }
+            }
             string 戊 = 身份证(1966);
             存("insurance_wheat", "crop", "小麦", "year", "2023", "name", "保险戊", "id_card", 戊, "insured_mu", "1");
             存("insurance_wheat", "crop", "小麦", "year", "2024", "name", "保险戊", "id_card", 戊, "plot_code", "P1", "insured_mu", "2.5", "premium_total", "30", "premium_farmer", "6");
@@ -169,7 +194,7 @@ namespace Talvira.Tests
                 p.RefreshData();
                 TileCombo year = Stub.Field<TileCombo>(p, "_year");
                 List<string> years = Enumerable.Range(0, year.Items.Count).Select(i => ((SelectOption)year.Items[i]).Value).ToList();
-                Assert.True(years.IndexOf("2024") >= 0 && years.IndexOf("2024") < years.IndexOf("2023"));
+                Assert.Equal(new[] { 今年, "2024", "2023" }, years);
                 year.SelectedIndex = years.IndexOf("2024");
                 DataGridView g = Stub.Field<DataGridView>(p, "_grid");
                 Assert.Equal(new[] { "2.50 亩", "1.50 亩" }, 列(g, "insured_mu"));

@@ -141,7 +141,7 @@ namespace TalviraStub
                 (module == "" || Db.Str(v["module"]) == module) && (hh == "" || Db.Str(v["household_no"]) == hh)
                 && (kw == "" || new[] { "person", "id_card", "household_no", "note", "admin_name" }.Any(k => Db.Str(v[k]).Contains(kw)))).ToList();
             int page = Math.Max(1, c.Int("page", 1)), limit = Math.Max(1, c.Int("limit", 24));
-            return Reply.Rows(rows.Skip((page - 1) * limit).Take(limit), rows.Count);
+            return Reply.Page(rows, page, limit);
         }
 
         // 整户相册：这一户的每个人和他（在各名册下）的照片

@@ -50,7 +50,7 @@ namespace TalviraStub
                     case "years":
                         if (t != "insurance") break;
                         return new JObject { ["years"] = new JArray(Mobile.OfSite(c, t).Where(r => Db.Str(r["crop"]) == c.Arg("crop"))
-                            .Select(r => (int?)r["year"] ?? 0).Where(y => y > 0).Distinct().OrderByDescending(y => y)) };
+                            .Select(r => (int?)r["year"] ?? 0).Where(y => y > 0).Concat(new[] { DateTime.Now.Year }).Distinct().OrderByDescending(y => y)) };
                 }
             throw new Fail("未知的操作：" + c.Act);
         }
@@ -196,7 +196,7 @@ namespace TalviraStub
         {
             int page = Math.Max(1, c.Int("page", 1)), limit = c.Int("limit", 20);
             if (limit <= 0) limit = 20;
-            return Reply.Rows(rows.Skip((page - 1) * limit).Take(limit), rows.Count);
+            return Reply.Page(rows, page, limit);
         }
 
         static object List(Ctx c)

@@ -3,6 +3,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Text;
 using System.Threading;
@@ -34,6 +35,12 @@ namespace TalviraStub
 
         public static Reply Ok(object data, string msg = "ok") { return new Reply { Data = data, Msg = msg }; }
         public static Reply Rows(IEnumerable<JObject> rows, int count) { return new Reply { Data = new JArray(rows), Count = count }; }
+        // 分页的列表：页码过了末页就答末页（客户端删空末页后仍按原页码取，再把页码降到末页）
+        public static Reply Page(List<JObject> rows, int page, int limit, Func<JObject, JObject> map = null)
+        {
+            page = Math.Min(page, Math.Max(1, (rows.Count + limit - 1) / limit));
+            return Rows(rows.Skip((page - 1) * limit).Take(limit).Select(map ?? (r => r)), rows.Count);
+        }
         public static Reply File(byte[] bytes, string fileName, string type = "application/vnd.openxmlformats-officedocument.spreadsheetml.sheet")
         { return new Reply { Bytes = bytes, FileName = fileName, ContentType = type }; }
     }

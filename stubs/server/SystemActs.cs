@@ -57,7 +57,7 @@ namespace TalviraStub
         static Reply Page(Ctx c, List<JObject> rows)
         {
             int limit = Math.Max(1, c.Int("limit", 20)), page = Math.Max(1, c.Int("page", 1));
-            return Reply.Rows(rows.Skip((page - 1) * limit).Take(limit), rows.Count);
+            return Reply.Page(rows, page, limit);
         }
 
         static bool Has(string text, string kw) { return kw == "" || text.IndexOf(kw, StringComparison.OrdinalIgnoreCase) >= 0; }

@@ -110,7 +110,7 @@ namespace TalviraStub
                 && (bi == "" || Db.Str(t["is_builtin"]) == bi))
                 .OrderBy(t => I(t, "sort_order")).ThenBy(t => (int)t["id"]).ToList();
             int limit = Math.Max(1, c.Int("limit", 20)), page = Math.Max(1, c.Int("page", 1));
-            return Reply.Rows(rows.Skip((page - 1) * limit).Take(limit).Select(Out), rows.Count);
+            return Reply.Page(rows, page, limit, Out);
         }
 
         static object Save(Ctx c)
