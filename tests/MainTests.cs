@@ -26,6 +26,11 @@ namespace Talvira.Tests
         {
             Assert.Equal(Stub.Url, Api.I.识别地址(Stub.Url.Replace("http://", ""), out string 说明));
             Assert.Equal("幸福村（总站）", Json.Get(Api.I.Ping(), "site_name"));
+            Api.I.Cfg.AllowSelfSigned = true;
+            Api.I.Ping();
+            Api.I.Cfg.AllowSelfSigned = false;
+            Api.I.Ping();
+            Assert.Null(System.Net.ServicePointManager.ServerCertificateValidationCallback);   // 取消自签名后不再放过坏证书
             using (MainForm mf = Stub.OpenMain())
             {
                 Assert.Equal("系统管理员（系统管理员）", Stub.Field<Pill>(mf, "_who").Text);
@@ -34,8 +39,13 @@ namespace Talvira.Tests
                 Assert.Equal(new[] { "首页看板", "户籍名册", "党员名册", "退役军人名册", "兜底保障名册", "残疾人名册", "小麦保险投保清单",
                     "玉米保险投保清单", "土地确权明细", "社保卡名册", "家庭户", "综合统计", "打印模板", "照片档案", "批量导入", "默认参数", "系统管理", "分站管理" },
                     Stub.Menu(mf));
-                Assert.IsType<DashboardPage>(Stub.Field<Panel>(mf, "_content").Controls[0]);
+                DashboardPage 看板 = Assert.IsType<DashboardPage>(Stub.Field<Panel>(mf, "_content").Controls[0]);
+                Control 旧卡 = Stub.Field<List<Panel>>(看板, "_cards")[0], 旧图 = Stub.Field<Control>(看板, "_ageCard");
+                Control 旧页头 = Stub.Field<Panel>(mf, "_content").Controls[1];
                 Assert.IsType<ListPage>(Stub.Open(mf, "户籍名册"));
+                Assert.True(旧页头.IsDisposed);   // 换页时旧页头释放，看板重刷时旧卡和旧图表释放
+                Assert.Same(看板, Stub.Open(mf, "首页看板"));
+                Assert.True(旧卡.IsDisposed && 旧图.IsDisposed);
             }
         }
 

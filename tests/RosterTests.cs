@@ -91,7 +91,11 @@ namespace Talvira.Tests
                 Stub.Call(f, "OnLoad", EventArgs.Empty);
                 Dictionary<string, Control> inputs = Stub.Field<Dictionary<string, Control>>(f, "_inputs");
                 Assert.Equal("13800000001", inputs["phone"].Text);
-                Assert.Equal("女", ((SelectOption)((TileCombo)inputs["gender"]).SelectedItem).Value);
+                TileCombo 性别 = (TileCombo)inputs["gender"];
+                性别.Items.Insert(0, "甲");   // 在选中项前面插入、删除，选中的仍是原来那项
+                Assert.Equal("女", ((SelectOption)性别.SelectedItem).Value);
+                性别.Items.RemoveAt(0);
+                Assert.Equal("女", ((SelectOption)性别.SelectedItem).Value);
                 inputs["phone"].Text = "13900000002";
                 // Save() 发出去的内容：原记录 + 每个输入框读出的值（成功后它会弹提示框，这里直接发）
                 Dictionary<string, string> payload = Api.A("id", Api.S(id));

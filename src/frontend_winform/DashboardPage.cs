@@ -121,6 +121,7 @@ namespace Talvira
 
         private void FillStatCards(Dictionary<string, object> data)
         {
+            foreach (var c in _cards) c.Dispose();   // 旧卡连同里面的标签一起释放，别让句柄越刷越多
             _statRow.Controls.Clear();
             _cards.Clear();
             _cardValue.Clear();
@@ -199,6 +200,7 @@ namespace Talvira
 
         private void FillCharts(Dictionary<string, object> data)
         {
+            while (_chartRow.Controls.Count > 0) _chartRow.Controls[0].Dispose();   // 旧图表卡一并释放
             _chartRow.Controls.Clear();
 
             _ageCard = new BarCard("年龄结构", "人", Ui.Primary);

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.Linq;
 using System.Windows.Forms;
 
 namespace Talvira
@@ -336,6 +337,7 @@ namespace Talvira
                 _pages[key] = page;
             }
             _content.SuspendLayout();
+            foreach (PageHeader h in _content.Controls.OfType<PageHeader>().ToList()) h.Dispose();   //页头每次新建，旧的释放掉；页面本身留在缓存里
             _content.Controls.Clear();
             PageHeader head = Ui.PageHeader(title, 页面说明(key, title));   //页头：标题加一行说明
             page.Dock = DockStyle.Fill;
@@ -435,8 +437,11 @@ namespace Talvira
             if (!ok) return;
             //换了站就要重建：字段定义、码表、当前身份都可能不一样
             _schemas.Clear();
+            foreach (Control p in _pages.Values) p.Dispose();
             _pages.Clear();
             _moduleList.Clear();
+            foreach (Button b in _navButtons) _navTip.SetToolTip(b, null);
+            while (_navList.Controls.Count > 0) _navList.Controls[0].Dispose();
             _navList.Controls.Clear();
             _navButtons.Clear();
             _navGroups.Clear();
@@ -534,6 +539,7 @@ namespace Talvira
 
             _navButtons.Clear();
             _navGroups.Clear();
+            foreach (Control p in _pages.Values) p.Dispose();   //没显示着的缓存页也要释放
             _pages.Clear();           //页面也是按旧颜色配的，下次切过去会按新的重建
             _schemas.Clear();         //字段定义是纯数据，留着也行，清掉更省事
             _activeNav = null;

@@ -220,8 +220,8 @@ namespace Talvira
         private void 更新占位()
         {
             if (_edit == null) { return; }
-            bool 该显示 = _空提示 != "" && _edit.Text.Length == 0 && !_edit.Focused;
-            if (该显示 == _占位中) { return; }
+            bool 该显示 = _空提示 != "" && (_占位中 || _edit.Text.Length == 0) && !_edit.Focused;   // 正显示着提示时框里是提示字，不算有内容
+            if (该显示 == _占位中 && (!该显示 || _edit.Text == _空提示)) { return; }
             _占位中 = 该显示;
             _静默 = true;
             try

@@ -41,13 +41,13 @@ namespace Talvira {
             if (index < 0) index = 0;
             if (index > _list.Count) index = _list.Count;
             _list.Insert(index, item);
-            _owner.内容变了();
+            _owner.内容变了(index, 1);
         }
 
         public void RemoveAt(int index) {
             if (index < 0 || index >= _list.Count) return;
             _list.RemoveAt(index);
-            _owner.内容变了();
+            _owner.内容变了(index, -1);
         }
 
         public bool Contains(object item) {

@@ -19,6 +19,7 @@ namespace Talvira {
         private bool _开;
         private TextBox _edit;
         private bool _静默;
+        private bool _刚收起;
 
         public TileCombo() {
             SetStyle(ControlStyles.UserPaint | ControlStyles.ResizeRedraw
@@ -104,11 +105,15 @@ namespace Talvira {
             return o.ToString();
         }
 
-        internal void 内容变了() {
+        // 位置/增减：在第几项前插入（+1）或删掉第几项（-1）；选中的那项跟着挪，删掉的正是它就不选。
+        internal void 内容变了(int 位置 = -1, int 增减 = 0) {
+            var 原项 = SelectedItem;
+            if (位置 >= 0 && _sel >= 位置) _sel = 增减 < 0 && _sel == 位置 ? -1 : _sel + 增减;
             if (_sel >= _items.Count) _sel = _items.Count - 1;
             if (_edit != null && _sel >= 0) 同步输入框();
             适应内容();
             Invalidate();
+            if (!Equals(原项, SelectedItem)) 通知();
         }
 
         // 框按最长一项的宽度加宽，顶住最小宽和 最多加宽到。高度不动。
@@ -188,7 +193,13 @@ namespace Talvira {
         protected override void OnMouseDown(MouseEventArgs e) {
             base.OnMouseDown(e);
             if (_edit != null && e.X < Width - 34) return;
+            if (_刚收起) { _刚收起 = false; return; }   // 这一下是点框本身把列表收起的，不再展开
             展开();
+        }
+
+        protected override void OnMouseUp(MouseEventArgs e) {
+            base.OnMouseUp(e);
+            _刚收起 = false;
         }
 
         protected override bool IsInputKey(Keys keyData) {
@@ -231,6 +242,7 @@ namespace Talvira {
             列表.选中 = _sel;
             列表.关闭后 += delegate(int 结果) {
                 _开 = false;
+                _刚收起 = 结果 < 0 && (MouseButtons & MouseButtons.Left) != 0 && ClientRectangle.Contains(PointToClient(MousePosition));
                 if (结果 >= 0) {
                     _静默 = true;
                     SelectedIndex = 结果;
@@ -241,6 +253,7 @@ namespace Talvira {
                 Focus();
             };
             列表.Show(parent);
+            列表.Activate();   // Mono 下 Show 出来的无边框窗不会自己激活，不激活就收不到失去激活、点别处也关不掉
         }
 
         protected override void OnPaint(PaintEventArgs e) {

@@ -158,6 +158,7 @@ namespace Talvira
                     (sender, cert, chain, errors) =>
                         errors == SslPolicyErrors.None || errors == SslPolicyErrors.RemoteCertificateChainErrors;
             }
+            else ServicePointManager.ServerCertificateValidationCallback = null;   // 取消勾选后回到系统默认校验
             HttpWebRequest req = Create(url);
             req.Method = method;
             if (method == "POST")

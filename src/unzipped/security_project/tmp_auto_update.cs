@@ -244,7 +244,8 @@ namespace Talvira
                     请求.KeepAlive = false;
                     请求.Proxy = null;
                     try { ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12; } catch (Exception) { }
-                    if (Api.I.Cfg.AllowSelfSigned)
+                    // 自签名只对登录的这台服务器放宽；安装包放在别处时证书照常校验
+                    if (Api.I.Cfg.AllowSelfSigned && 请求.RequestUri.Host == new Uri(Api.I.Cfg.Server).Host)
                         请求.ServerCertificateValidationCallback = delegate(object a, System.Security.Cryptography.X509Certificates.X509Certificate b, System.Security.Cryptography.X509Certificates.X509Chain c, System.Net.Security.SslPolicyErrors d) { return d == SslPolicyErrors.None || d == SslPolicyErrors.RemoteCertificateChainErrors; };
 
                     响应 = (HttpWebResponse)请求.GetResponse();

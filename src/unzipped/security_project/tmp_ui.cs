@@ -32,7 +32,7 @@ namespace Talvira
 
             _value = new Label
             {
-                Text = "—", Font = new Font(Ui.FontName, 15f, FontStyle.Bold), ForeColor = Ui.TextMain,
+                Text = "—", Font = Ui.FH1, ForeColor = Ui.TextMain,
                 AutoSize = true, Left = 12, Top = 27
             };
             Controls.Add(_value);
