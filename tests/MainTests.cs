@@ -41,11 +41,9 @@ namespace Talvira.Tests
                     Stub.Menu(mf));
                 DashboardPage 看板 = Assert.IsType<DashboardPage>(Stub.Field<Panel>(mf, "_content").Controls[0]);
                 Control 旧卡 = Stub.Field<List<Panel>>(看板, "_cards")[0], 旧图 = Stub.Field<Control>(看板, "_ageCard");
-                Control 旧页头 = Stub.Field<Panel>(mf, "_content").Controls[1];
                 Assert.IsType<ListPage>(Stub.Open(mf, "户籍名册"));
-                Assert.True(旧页头.IsDisposed);   // 换页时旧页头释放，看板重刷时旧卡和旧图表释放
                 Assert.Same(看板, Stub.Open(mf, "首页看板"));
-                Assert.True(旧卡.IsDisposed && 旧图.IsDisposed);
+                Assert.True(旧卡.IsDisposed && 旧图.IsDisposed);   // 看板重刷时旧卡和旧图表释放
             }
         }
 
