@@ -195,8 +195,10 @@ namespace Talvira
                 using (var ms = new System.IO.MemoryStream(bytes))
                 using (var img = Image.FromStream(ms))
                 {
-                    // 用副本：原流关掉后，从流里读出的图片就不能再用
+                    // 用副本：原流关掉后，从流里读出的图片就不能再用；换下来的上一张随即释放
+                    var old = _view.Image;
                     _view.Image = new Bitmap(img);
+                    if (old != null) old.Dispose();
                 }
                 _empty.Visible = false;
             }
@@ -240,7 +242,9 @@ namespace Talvira
             bool ok = Ui.Run(() => { Api.I.Call("api/mobile.php", "photo_delete", args, true); });
             if (ok)
             {
+                var old = _view.Image;
                 _view.Image = null;
+                if (old != null) old.Dispose();
                 _showing = -1;
                 Reload();
             }

@@ -138,6 +138,7 @@ namespace Talvira
                 {
                     ToolTip tip = new ToolTip();
                     tip.SetToolTip(lab, f.Hint);
+                    lab.Disposed += delegate { tip.Dispose(); };
                 }
 
                 int row = _tlp.RowCount;
