@@ -564,7 +564,7 @@ namespace Talvira
             for (int i = 0; i < s.Length; i++)
             {
                 char ch = s[i];
-                if (!Char.IsLetterOrDigit(ch)) return false;
+                if (!((ch >= '0' && ch <= '9') || (ch >= 'A' && ch <= 'Z') || (ch >= 'a' && ch <= 'z'))) return false;
             }
             return true;
         }
