@@ -244,7 +244,10 @@ namespace Talvira.Tests
             Assert.Equal(Db.Rows("villager").Count(r => (int?)r["site_id"] == site), val("户籍人口", "总人数"));
             Assert.Equal(2, val("各村民小组人数", g));
             Assert.Equal(Db.Rows("insurance").Count(r => (int?)r["site_id"] == site && Db.Str(r["crop"]) == "小麦"), val("小麦保险投保清单", "记录数"));
-            Assert.NotEmpty(Stub.Field<FlowLayoutPanel>(page, "_wall").Controls);
+            List<Control> 旧卡 = Stub.Field<FlowLayoutPanel>(page, "_wall").Controls.Cast<Control>().ToList();
+            Assert.True(旧卡.Count >= 2);
+            page.RefreshData();   // 再刷新一次：上一批分组卡都释放
+            Assert.All(旧卡, c => Assert.True(c.IsDisposed));
 
             List<IDictionary<string, object>> x = MiniExcel.Query(new MemoryStream(Api.I.ReportExportBytes(null)), true).Cast<IDictionary<string, object>>().ToList();
             Assert.Contains(x, r => Db.Str(JToken.FromObject(r["统计项目"])) == g && Convert.ToDouble(r["数值"]) == 2);

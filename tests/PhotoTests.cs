@@ -98,6 +98,16 @@ namespace Talvira.Tests
                 f.Show();
                 Application.DoEvents();
                 Assert.All(tiles, t => Assert.NotNull(Stub.Field<PictureBox>(t, "_pic").Image));
+
+                // 删除后重拉（SetRows）时上一批还有排队没贴的图：那批图已随缓存释放，不能贴到新的缩略图上
+                f.Hide();
+                f.SetRows(PhotoBook.Flat(r));
+                for (int i = 0; i < 100 && tiles.Exists(t => Stub.Call(wall, "缓存里的", (int)t.Tag) == null); i++) System.Threading.Thread.Sleep(50);
+                System.Threading.Thread.Sleep(200);
+                List<Image> 旧图 = new List<Image>(Stub.Field<Dictionary<int, Image>>(wall, "_cache").Values);
+                f.SetRows(PhotoBook.Flat(r));
+                Application.DoEvents();
+                Assert.All(tiles, t => Assert.DoesNotContain(Stub.Field<PictureBox>(t, "_pic").Image, 旧图));
             }
         }
 

@@ -88,7 +88,7 @@ namespace Talvira
         private void Render()
         {
             _wall.SuspendLayout();
-            foreach (Control c in _wall.Controls) c.Dispose();
+            while (_wall.Controls.Count > 0) _wall.Controls[0].Dispose();
             _wall.Controls.Clear();
 
             int n = 0;

@@ -155,20 +155,20 @@ namespace Talvira
                 {
                     if (本代 != _代) return;
                     Image img = Load(id);
-                    if (img != null && 本代 == _代) 贴图(id, img);
+                    if (img != null && 本代 == _代) 贴图(id, img, 本代);
                 }
             });
             线.IsBackground = true;
             线.Start();
         }
 
-        private void 贴图(int id, Image img)
+        private void 贴图(int id, Image img, int 本代)
         {
             if (IsDisposed || !IsHandleCreated) return;
             try
             {
                 MethodInvoker 活 = () => {
-                    if (IsDisposed) return;
+                    if (IsDisposed || 本代 != _代) return;
                     foreach (PhotoTile t in _tiles)
                     {
                         if (t.Tag != null && (int)t.Tag == id) { t.SetImage(img); break; }
@@ -469,6 +469,7 @@ namespace Talvira
     public sealed class AlbumForm : Form
     {
         private readonly PhotoWall _wall;
+        private readonly string _空提示;
 
         // 标题：窗口标题；含"户"字时，没有照片的提示说"这户"，否则说"这位"。
         public AlbumForm(string 标题, List<object> 照片, bool 可删除, EventHandler 删除后)
