@@ -19,6 +19,7 @@ namespace Talvira
         private Panel _box;
         private Panel _stack;
         private int _标签宽 = 标签下限;
+        private ToolTip _提示;
 
         private readonly List<分组卡> _cards = new List<分组卡>();
         private readonly Dictionary<string, TextBox> _boxes = new Dictionary<string, TextBox>();
@@ -135,7 +136,8 @@ namespace Talvira
 
             _标签宽 = 标签列宽();
 
-            ToolTip tip = new ToolTip();
+            if (_提示 != null) _提示.Dispose();
+            ToolTip tip = _提示 = new ToolTip();
             foreach (Dictionary<string, object> g in _groups)
             {
                 分组卡 c = 建卡(g, tip);

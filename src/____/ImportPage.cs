@@ -256,14 +256,17 @@ namespace Talvira
             // 上一份解析过但没确认入库的，选新表格前直接放弃
             if (_token != "") Drop(silent: true);
 
-            OpenFileDialog dlg = new OpenFileDialog
+            string path;
+            using (OpenFileDialog dlg = new OpenFileDialog
             {
                 Title = "选择要导入「" + ModuleName() + "」的 Excel 表格",
                 Filter = "Excel 表格 (*.xlsx;*.xls)|*.xlsx;*.xls|所有文件 (*.*)|*.*",
                 CheckFileExists = true,
-            };
-            if (dlg.ShowDialog(this) != DialogResult.OK) return;
-            string path = dlg.FileName;
+            })
+            {
+                if (dlg.ShowDialog(this) != DialogResult.OK) return;
+                path = dlg.FileName;
+            }
 
             try
             {
@@ -349,15 +352,12 @@ namespace Talvira
             _fileName = "";
             _total = 0; _valid = 0; _errCount = 0;
             SyncButtons();
-            if (!silent)
-            {
-                _status.Text = "已放弃本次导入，服务端暂存的表格已删除。";
-                _grid.Rows.Clear(); _grid.Columns.Clear();
-                _errGrid.Rows.Clear(); _errGrid.Columns.Clear();
-                _errPanel.Visible = false;
-                _stats.Show(解析口径(), null);
-                _stats.SetTip("解析只做校验、不写数据库；点了「确认导入」才真正入库。");
-            }
+            if (!silent) _status.Text = "已放弃本次导入，服务端暂存的表格已删除。";
+            _grid.Rows.Clear(); _grid.Columns.Clear();
+            _errGrid.Rows.Clear(); _errGrid.Columns.Clear();
+            _errPanel.Visible = false;
+            _stats.Show(解析口径(), null);
+            _stats.SetTip("解析只做校验、不写数据库；点了「确认导入」才真正入库。");
         }
 
         // ------------------------------------------------------------------

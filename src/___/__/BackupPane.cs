@@ -251,16 +251,20 @@ namespace Talvira
 
         private void Upload()
         {
-            OpenFileDialog dlg = new OpenFileDialog();
-            dlg.Title = "选择要上传到服务器的 SQL 备份文件";
-            dlg.Filter = "SQL 备份文件 (*.sql)|*.sql|所有文件 (*.*)|*.*";
-            dlg.CheckFileExists = true;
-            if (dlg.ShowDialog(this) != DialogResult.OK)
+            string file;
+            using (OpenFileDialog dlg = new OpenFileDialog())
             {
-                return;
+                dlg.Title = "选择要上传到服务器的 SQL 备份文件";
+                dlg.Filter = "SQL 备份文件 (*.sql)|*.sql|所有文件 (*.*)|*.*";
+                dlg.CheckFileExists = true;
+                if (dlg.ShowDialog(this) != DialogResult.OK)
+                {
+                    return;
+                }
+                file = dlg.FileName;
             }
             Dictionary<string, object> d = null;
-            if (!Ui.Run(delegate { d = Api.I.BackupUpload(dlg.FileName); }))
+            if (!Ui.Run(delegate { d = Api.I.BackupUpload(file); }))
             {
                 return;
             }

@@ -194,10 +194,13 @@ namespace Talvira
             _typeList.Controls.Clear();
             _typeButtons.Clear();
 
-            int 总 = 0;
+            int 总 = 0, 启用 = 0;
             foreach (Dictionary<string, object> t in _typeRows)
+            {
                 总 += Json.GetInt(t, "total", 0);
-            AddTypeBtn("全部", "", 总, 总);
+                启用 += Json.GetInt(t, "enabled", 0);
+            }
+            AddTypeBtn("全部", "", 启用, 总);
 
             foreach (Dictionary<string, object> t in _typeRows)
             {

@@ -526,14 +526,15 @@ namespace Talvira
             Controls.Add(_wall);
             Controls.Add(bar);
 
-            _wall.Fill(照片, "这" + (标题.IndexOf("户") >= 0 ? "户" : "位") + "还没有留档照片。");
+            _空提示 = "这" + (标题.IndexOf("户") >= 0 ? "户" : "位") + "还没有留档照片。";
+            _wall.Fill(照片, _空提示);
         }
 
         // 换一批数据（删了一张之后页面重新拉）
         public void SetRows(List<object> rows)
         {
             _wall.ClearCache();
-            _wall.Fill(rows, "这户还没有留档照片。");
+            _wall.Fill(rows, _空提示);
         }
 
         // ---------- 动作 ----------

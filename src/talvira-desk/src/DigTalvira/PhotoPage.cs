@@ -263,6 +263,7 @@ namespace Talvira
                 新项("total", "照片总数", "张"),
                 新项("villager", "户籍名册", "张"),
                 新项("party", "党员名册", "张"),
+                新项("retired", "退役军人", "张"),
                 新项("welfare", "兜底保障", "张"),
                 新项("disabled", "残疾人员", "张"),
             });
