@@ -170,7 +170,14 @@ namespace Talvira.Tests
             MainForm mf = Stub.OpenMain();
             ImportPage page = (ImportPage)Stub.Open(mf, "批量导入");
             page.RefreshData();
-            Assert.Equal("villager", ((SelectOption)Stub.Field<TileCombo>(page, "_mod").SelectedItem).Value);
+            TileCombo mod = Stub.Field<TileCombo>(page, "_mod");
+            Assert.Equal("villager", ((SelectOption)mod.SelectedItem).Value);
+            mod.SelectedIndex = 1;
+            Stub.Call(mod, "展开");
+            弹出列表 弹 = Application.OpenForms.OfType<弹出列表>().Single();
+            Assert.Equal(0, ((ListBox)弹.Controls[0]).TopIndex);   // 八个名册一屏放得下：列表不往下卷，第一项点得到
+            Stub.Call(弹, "定下来", -1);
+            mod.SelectedIndex = 0;
             string a = Id(), b = Id();
             string path = Sheet("villager", new[] { "孙一", a, "男", "第一村民小组" }, new[] { "孙二", b, "女", "第二村民小组" }, new[] { "孙三", "12345", "女", "" });
             Dictionary<string, object> res = Api.I.ImportUpload("villager", path);

@@ -377,7 +377,7 @@ namespace Talvira {
             };
             if (选中项 >= 0 && 选中项 < _list.Items.Count) {
                 _list.SelectedIndex = 选中项;
-                _list.TopIndex = Math.Max(0, Math.Min(选中项, _list.Items.Count - 5));
+                _list.TopIndex = Math.Max(0, Math.Min(选中项, _list.Items.Count - 300 / 行高));   // 至多卷到末页铺满；Mono 下一屏放得下时也会卷，顶上几项就点不到了
             }
             Controls.Add(_list);
         }
