@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.Drawing;
 using System.Drawing.Printing;
 using System.Linq;
@@ -203,6 +204,9 @@ namespace Talvira.Tests
                 DataGridViewRow row = g.Rows[g.Rows.Count - 1];
                 Assert.Equal("自定义", (string)row.Cells[2].Value);
                 int id = Json.GetInt(Json.Obj(Stub.Field<List<object>>(f, "_rows").Last()), "id", 0);
+                g.Sort(g.Columns[2], ListSortDirection.Descending);                              // 点「来源」表头排序：自定义的排到前头
+                g.CurrentCell = g.Rows.Cast<DataGridViewRow>().First(r => (string)r.Cells[0].Value == "承包面积").Cells[0];
+                Assert.Equal(id, Json.GetInt((Dictionary<string, object>)Stub.Call(f, "Current"), "id", 0));   // 改 / 删的是选中的这一行
                 Api.I.TemplateFieldSave(id, "承包地面积", "亩", 0);
                 Api.I.TemplateFieldBuiltin(id, false);
                 Assert.Throws<ApiException>(() => Api.I.TemplateFieldDelete(id));
@@ -232,6 +236,11 @@ namespace Talvira.Tests
                 Assert.StartsWith("套打乙", (string)hits.Items[0]);
                 Stub.Call(pf, "PickPerson");
                 Assert.Equal("套打乙", Stub.Field<Dictionary<string, string>>(pf, "_values")["姓名"]);
+                TextBox 落款 = Stub.Field<TextBox>(Stub.Field<Dictionary<string, TileInput>>(pf, "_inputs")["落款"], "_edit");   // 像手敲一样触发改动
+                落款.Text = "临时落款";
+                Assert.StartsWith("临时落款", Stub.Field<PrintEngine.Doc>(pf, "_doc").Sign1);
+                落款.Text = "";                                                                  // 又清空：纸面不再留着刚才的落款
+                Assert.DoesNotContain("临时落款", Stub.Field<PrintEngine.Doc>(pf, "_doc").Sign1);
                 Stub.Field<NumericUpDown>(pf, "_bodySize").Value = 26;
                 Assert.Contains("正文 26 磅", Stub.Field<Label>(pf, "_status").Text);
                 PrintEngine.Doc d = Stub.Field<PrintEngine.Doc>(pf, "_doc");
@@ -315,6 +324,19 @@ namespace Talvira.Tests
             // 客户端的退路：字号过小回到 16、行高按字号两倍、落款跟正文
             d = PrintEngine.Doc.From(Json.Obj(Json.Parse("{\"layout\":{\"字号\":3,\"行高\":0,\"落款字号\":0}}")), null);
             Assert.Equal(new[] { 16, 32, 16 }, new[] { d.BodyFont, d.LineHeight, d.SignFont });
+        }
+
+        // 规则：双落款——右边一块（上级政府、日期）与左边落款同一行起，没有落款补充时也不往上顶到正文
+        [Fact]
+        public void 双落款两块同一行起()
+        {
+            PrintEngine.Doc d = new PrintEngine.Doc { Title = "证明", Content = "兹证明。", Dual = true, SignGapPx = 0,
+                Sign1 = "幸福村村民委员会（公章）", Sign2 = "幸福镇人民政府", DateText = "2026年1月2日" };
+            PrintEngine.Layout lay = Paper.LayoutOf(d);
+            PrintEngine.Op body = lay.Ops.Last(o => o.Kind == PrintEngine.OpKind.Body);
+            PrintEngine.Op s1 = lay.Ops.First(o => o.Text == d.Sign1), s2 = lay.Ops.First(o => o.Text == d.Sign2);
+            Assert.Equal(s1.Y, s2.Y);
+            Assert.True(s2.Y >= body.Y + body.H);
         }
 
         // 规则：长正文分页——排版算出页数，每页只画自己的行，打印文档逐页出到最后一页

@@ -520,6 +520,7 @@ namespace Talvira
             {
                 _doc.Sign1 = sign + NormalizeMark(sm);
             }
+            else _doc.Sign1 = NormalizeMark(sm);        // 落款清空了：不留上回的，只剩标记（同模板没写落款）
             _doc.Sign1Extra = 取值("落款补充");
 
             float zoom = 当前缩放();

@@ -75,6 +75,7 @@ namespace Talvira
                 var obj = Json.Obj(raw);
                 _rows.Add(raw);
                 var i = _grid.Rows.Add();
+                _grid.Rows[i].Tag = raw;                 // 点表头排序后行号会变，按行带的记录取
                 _grid.Rows[i].Cells[0].Value = Json.Get(obj, "key");
                 _grid.Rows[i].Cells[1].Value = Json.Get(obj, "desc");
                 _grid.Rows[i].Cells[2].Value = Json.GetInt(obj, "is_builtin", 0) == 1 ? "内置" : "自定义";
@@ -149,7 +150,7 @@ namespace Talvira
         private Dictionary<string, object> Current()
         {
             if (_grid.CurrentRow == null) return null;
-            var i = _grid.CurrentRow.Index;
+            var i = _rows.IndexOf(_grid.CurrentRow.Tag);
             if (i < 0 || i >= _rows.Count) return null;
             return Json.Obj(_rows[i]);
         }

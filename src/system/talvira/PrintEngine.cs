@@ -328,12 +328,13 @@ namespace Talvira
                 y += Pt(doc.SignGapPx);
                 float signH = Math.Max(Pt(doc.SignLine), signFont.GetHeight(g));
                 int signAlign = doc.Dual ? 0 : 2;
+                float signTop = y;                  // 双落款时右块与左块同一行起
                 单行(doc.Sign1, ref y, signH, signPt, fontName, signAlign, 0, ContentW, lay, signFont, g);
                 单行(doc.Sign1Extra, ref y, signH, signPt, fontName, signAlign, 0, ContentW, lay, signFont, g);
                 单行(doc.DateText, ref y, signH, signPt, fontName, signAlign, 0, ContentW, lay, signFont, g);
                 if (doc.Dual)
                 {
-                    float y2 = y - signH * 3;
+                    float y2 = signTop;
                     float x2 = ContentW / 2 + 24;
                     float w2 = ContentW / 2 - 24;
                     单行(doc.Sign2, ref y2, signH, signPt, fontName, 2, x2, w2, lay, signFont, g);
