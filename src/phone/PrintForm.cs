@@ -308,7 +308,7 @@ namespace Talvira
         void BuildFields()
         {
             _fieldPanel.SuspendLayout();
-            _fieldPanel.Controls.Clear();
+            while (_fieldPanel.Controls.Count > 0) _fieldPanel.Controls[0].Dispose();
             _inputs.Clear();
 
             var seen = new List<string>();
@@ -615,8 +615,8 @@ namespace Talvira
             if (_doc == null) return;
             RenderPreview();
             // 先出打印预览逐页看，再点打印才真送出去，套错纸不至于直接报废
-            var form = new PrintPreviewForm(_doc, "A4 · 版式与纸面一致，可直接打印");
-            form.ShowDialog(this);
+            using (var form = new PrintPreviewForm(_doc, "A4 · 版式与纸面一致，可直接打印"))
+                form.ShowDialog(this);
         }
 
         protected override void OnFormClosed(FormClosedEventArgs e)
