@@ -337,6 +337,11 @@ namespace Talvira.Tests
             PrintEngine.Op s1 = lay.Ops.First(o => o.Text == d.Sign1), s2 = lay.Ops.First(o => o.Text == d.Sign2);
             Assert.Equal(s1.Y, s2.Y);
             Assert.True(s2.Y >= body.Y + body.H);
+            d.Sign1 = "";
+            d.SignNote = "注：仅供办事使用。";
+            lay = Paper.LayoutOf(d);
+            PrintEngine.Op 日期 = lay.Ops.Last(o => o.Text == d.DateText);
+            Assert.True(lay.Ops.First(o => o.Kind == PrintEngine.OpKind.Note).Y >= 日期.Y + 日期.H);   // 左块空着时附注也不压右块的日期
         }
 
         // 规则：长正文分页——排版算出页数，每页只画自己的行，打印文档逐页出到最后一页

@@ -339,6 +339,7 @@ namespace Talvira
                     float w2 = ContentW / 2 - 24;
                     单行(doc.Sign2, ref y2, signH, signPt, fontName, 2, x2, w2, lay, signFont, g);
                     单行(doc.DateText, ref y2, signH, signPt, fontName, 2, x2, w2, lay, signFont, g);
+                    if (y2 > y) y = y2;             // 左块没有落款时右块更长，附注接在长的那块下面
                 }
 
                 // 附注
