@@ -231,7 +231,7 @@ namespace Talvira {
             var 屏幕 = Screen.FromControl(this).WorkingArea;
             var 上方 = PointToScreen(new Point(0, 0));
             var 下方 = PointToScreen(new Point(0, Height));
-            var 高 = Math.Min(300, _items.Count * 弹出列表.行高 + 2);
+            var 高 = Math.Min(弹出列表.最高, _items.Count * 弹出列表.行高 + 2);
             var 左 = 下方.X;
             var 上 = 下方.Y;
             if (上 + 高 > 屏幕.Bottom) 上 = 上方.Y - 高;
@@ -315,6 +315,7 @@ namespace Talvira {
     // 回车确认、Esc 或失去激活即取消。
     internal sealed class 弹出列表 : Form {
         public const int 行高 = 28;
+        public const int 最高 = 300;   // 列表最高这么高，再多就出滚动条
         public event Action<int> 关闭后;
         private readonly ListBox _list;
         private int _悬停 = -1;
@@ -377,7 +378,7 @@ namespace Talvira {
             };
             if (选中项 >= 0 && 选中项 < _list.Items.Count) {
                 _list.SelectedIndex = 选中项;
-                _list.TopIndex = Math.Max(0, Math.Min(选中项, _list.Items.Count - 300 / 行高));   // 至多卷到末页铺满；Mono 下一屏放得下时也会卷，顶上几项就点不到了
+                _list.TopIndex = Math.Max(0, Math.Min(选中项, _list.Items.Count - 最高 / 行高));   // 至多卷到末页铺满；Mono 下一屏放得下时也会卷，顶上几项就点不到了
             }
             Controls.Add(_list);
         }
