@@ -253,7 +253,9 @@ namespace Talvira {
                 Focus();
             };
             列表.Show(parent);
-            列表.Activate();   // Mono 下 Show 出来的无边框窗不会自己激活，不激活就收不到失去激活、点别处也关不掉
+            // Mono 下 Show 出来的无边框窗不会自己激活，不激活就收不到失去激活、点别处也关不掉。
+            // 模态窗里不激活：弹过提示框后 Mono 会把激活抢回模态窗，列表一开就关了。
+            if (!parent.Modal) 列表.Activate();
         }
 
         protected override void OnPaint(PaintEventArgs e) {
@@ -387,7 +389,7 @@ namespace Talvira {
             if (_已回) return;
             _已回 = true;
             var cb = 关闭后;
-            Close();
+            Dispose();   // 不用 Close：Mono 下别的模态窗激活着时 Close 不理，列表就留在屏上
             if (cb != null) cb(结果);
         }
 
