@@ -230,7 +230,9 @@ namespace Talvira.Tests
                 Assert.Equal("", Stub.Field<Dictionary<string, string>>(pf, "_values")["日期"]);   // 不打印当天日期的模板：日期留手写
                 Assert.InRange(Stub.Field<PictureBox>(pf, "_paper").Right, 1, Stub.Field<Panel>(pf, "_previewHost").ClientSize.Width);   // 纸居中放在预览区里
                 Stub.Field<TileCombo>(pf, "_sourceBox").SelectedIndex = 1;
-                Stub.Field<TileInput>(pf, "_search").Text = "套打乙";
+                TextBox 找 = Stub.Field<TextBox>(Stub.Field<TileInput>(pf, "_search"), "_edit");
+                Stub.Call(找, "OnEnter", EventArgs.Empty);   // Mono 下进框时 Focused 还是 false：提示照样撤掉，敲的字不接在提示后面
+                找.AppendText("套打乙");
                 Stub.Call(pf, "SearchPeople");
                 ListBox hits = Stub.Field<ListBox>(pf, "_hits");
                 Assert.StartsWith("套打乙", (string)hits.Items[0]);

@@ -48,7 +48,7 @@ namespace Talvira
             _edit.KeyDown += delegate(object s, KeyEventArgs e) { OnKeyDown(e); };
             _edit.KeyPress += delegate(object s, KeyPressEventArgs e) { OnKeyPress(e); };
             _edit.KeyUp += delegate(object s, KeyEventArgs e) { OnKeyUp(e); };
-            _edit.Enter += delegate { 更新占位(); OnEnter(EventArgs.Empty); Invalidate(); };
+            _edit.Enter += delegate { 更新占位(true); OnEnter(EventArgs.Empty); Invalidate(); };
             _edit.Leave += delegate { 更新占位(); OnLeave(EventArgs.Empty); Invalidate(); };
             _edit.MouseEnter += delegate { _hot = true; if (_钮热) { _钮热 = false; Cursor = Cursors.IBeam; } Invalidate(); };
             _edit.MouseLeave += delegate { _hot = false; Invalidate(); };
@@ -217,10 +217,11 @@ namespace Talvira
         private bool _占位中;
         private bool _静默;
 
-        private void 更新占位()
+        // 进入：内嵌框的 Enter 里调用 —— Mono 下这时 Focused 还是 false，照样要撤掉提示。
+        private void 更新占位(bool 进入 = false)
         {
             if (_edit == null) { return; }
-            bool 该显示 = _空提示 != "" && (_占位中 || _edit.Text.Length == 0) && !_edit.Focused;   // 正显示着提示时框里是提示字，不算有内容
+            bool 该显示 = _空提示 != "" && (_占位中 || _edit.Text.Length == 0) && !进入 && !_edit.Focused;   // 正显示着提示时框里是提示字，不算有内容
             if (该显示 == _占位中 && (!该显示 || _edit.Text == _空提示)) { return; }
             _占位中 = 该显示;
             _静默 = true;
