@@ -5,7 +5,8 @@ using System.Linq;
 using System.Windows.Forms;
 
 namespace Talvira
-{//第 1 部分：界面骨架、导航菜单与身份信息。后续功能全部做成「新建一页」的方式挂进来。
+{
+    //主界面：界面骨架、导航菜单与身份信息；各功能页都做成一页挂进内容区。
     public sealed class MainForm : Form
     {
         const int 侧栏宽 = 200;
