@@ -68,7 +68,7 @@ namespace Talvira
                 Draw2D.Fill(g, new Rectangle(30, 32, 46, 46), 12, Color.White);
                 Draw2D.Center(g, "村", _fLogo, Color.FromArgb(18, 88, 172), new Rectangle(30, 32, 46, 46));
                 Draw2D.Left(g, "村务管理系统", _fTitle, Color.White, new Rectangle(92, 28, top.Width - 108, 32));
-                Draw2D.Left(g, "Windows 桌面端  v1.0.7", Ui.FSmall, Color.FromArgb(220, 235, 252), new Rectangle(94, 66, top.Width - 110, 22));
+                Draw2D.Left(g, "Windows 桌面端  v" + Api.Version, Ui.FSmall, Color.FromArgb(220, 235, 252), new Rectangle(94, 66, top.Width - 110, 22));
                 using (Pen lp = new Pen(Color.FromArgb(60, 8, 36, 78)))
                     g.DrawLine(lp, 0, top.Height - 1, top.Width, top.Height - 1);
                 Rectangle r = 检查更新区(top);

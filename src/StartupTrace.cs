@@ -136,7 +136,7 @@ namespace Talvira
         }
 
         // 每一项都经 试读()（它把 Func 读进的异常吞掉）再过一遍 —— 单项读不到绝不能挡住整条启动。
-        private static string 版本文字() { return "1.0.7"; }
+        private static string 版本文字() { return Api.Version; }
 
         // 系统报告的版本号之外，再补一行从内核文件读到的实际版本。
         private static string 系统文字()
