@@ -378,7 +378,7 @@ namespace Talvira
             p["username"] = user;
             p["password"] = password;
             p["device_id"] = Cfg.DeviceId;
-            p["device_name"] = "Windows 桌面端（" + Environment.MachineName + "）";
+            p["device_name"] = DeviceName + "（" + Environment.MachineName + "）";
             p["app_version"] = Version;
             ApiResult res = Call("api/mobile.php", "login", p, true);
             Dictionary<string, object> d = res.Map();
