@@ -72,8 +72,8 @@ namespace Talvira
 
         public bool 试得通(string 地址, int 超时毫秒)
         {
-            string oldS = Cfg.Server;
-            int oldT = 请求超时;
+            string 旧地址 = Cfg.Server;
+            int 旧超时 = 请求超时;
             try
             {
                 Cfg.Server = 地址;
@@ -87,8 +87,8 @@ namespace Talvira
             }
             finally
             {
-                Cfg.Server = oldS;
-                请求超时 = oldT;
+                Cfg.Server = 旧地址;
+                请求超时 = 旧超时;
             }
         }
 
