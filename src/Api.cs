@@ -78,8 +78,7 @@ namespace Talvira
             {
                 Cfg.Server = 地址;
                 请求超时 = 超时毫秒;
-                Dictionary<string, object> d = Ping();
-                return d != null;
+                return Ping() != null;
             }
             catch (Exception)
             {
@@ -380,8 +379,7 @@ namespace Talvira
             p["device_id"] = Cfg.DeviceId;
             p["device_name"] = DeviceName + "（" + Environment.MachineName + "）";
             p["app_version"] = Version;
-            ApiResult res = Call("api/mobile.php", "login", p, true);
-            Dictionary<string, object> d = res.Map();
+            Dictionary<string, object> d = Call("api/mobile.php", "login", p, true).Map();
             string tk = Json.Get(d, "token");
             if (tk == "") throw new ApiException("登录成功但服务器没有下发令牌，请联系系统管理员", 0);
             Cfg.Token = tk;

@@ -160,8 +160,7 @@ namespace Talvira
                 if (!File.Exists(f)) { f = Path.Combine(d, @"Sysnative\ntoskrnl.exe"); }
                 if (!File.Exists(f)) { return ""; }
 
-                FileVersionInfo v = FileVersionInfo.GetVersionInfo(f);
-                return v.FileVersion;
+                return FileVersionInfo.GetVersionInfo(f).FileVersion;
             }
             catch (Exception) { return ""; }
         }
