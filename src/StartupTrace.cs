@@ -152,7 +152,7 @@ namespace Talvira
         {
             try
             {
-                string d = 系统盘();
+                string d = Windows目录();
                 if (d == "") { return ""; }
 
                 // 32 位进程在 WOW64 下读不到 System32\ntoskrnl.exe（文件系统重定向）。
@@ -170,7 +170,7 @@ namespace Talvira
         {
             try
             {
-                string d = 系统盘();
+                string d = Windows目录();
                 if (d == "") { return "（读不到）"; }
                 string[] p = new string[] {
                     Path.Combine(d, @"Microsoft.NET\Framework64\v4.0.30319\clr.dll"),
@@ -189,7 +189,7 @@ namespace Talvira
             catch (Exception) { return "（读不到）"; }
         }
 
-        private static string 系统盘()
+        private static string Windows目录()
         {
             // Windows 目录；取不到时退回 WINDIR 环境变量
             string 走环境变量()
