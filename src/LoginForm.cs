@@ -13,7 +13,7 @@ namespace Talvira
         private TextBox _server;
         private TextBox _user;
         private TextBox _pwd;
-        private CheckBox _remember;
+        private CheckBox _rememberServer;
         private CheckBox _rememberUser;
         private CheckBox _rememberPwd;
         private CheckBox _selfSigned;
@@ -129,8 +129,8 @@ namespace Talvira
             body.Controls.Add(_rememberUser);
             _rememberPwd = 造勾("记住密码", 130);
             body.Controls.Add(_rememberPwd);
-            _remember = 造勾("记住服务器", 226);
-            body.Controls.Add(_remember);
+            _rememberServer = 造勾("记住服务器", 226);
+            body.Controls.Add(_rememberServer);
 
             _selfSigned = new CheckBox();
             _selfSigned.Text = "允许自签名证书（内网自建证书时勾选）";
@@ -242,7 +242,7 @@ namespace Talvira
                 _server.Text = c.Server;
                 _user.Text = c.UserName;
                 _pwd.Text = c.Password;
-                _remember.Checked = c.RememberServer;
+                _rememberServer.Checked = c.RememberServer;
                 _rememberUser.Checked = c.RememberUser;
                 _rememberPwd.Checked = c.RememberPwd;
                 _selfSigned.Checked = c.AllowSelfSigned;
@@ -302,7 +302,7 @@ namespace Talvira
         private bool ApplyInput()
         {
             Api.I.Cfg.AllowSelfSigned = _selfSigned.Checked;
-            Api.I.Cfg.RememberServer = _remember.Checked;
+            Api.I.Cfg.RememberServer = _rememberServer.Checked;
 
             if (!Api.写了协议(_server.Text) && _server.Text.Trim() != "")
             {
@@ -345,7 +345,7 @@ namespace Talvira
                 "连接成功：" + Json.Get(info, "site_name") +
                 "　服务端版本 v" + Json.Get(info, "server_version"),
                 Ui.Ok);
-            if (_remember.Checked)
+            if (_rememberServer.Checked)
                 Api.I.Cfg.Save();
         }
 
