@@ -62,17 +62,17 @@ namespace Talvira
             // ---- 头部 ----
             _header = new Panel { Dock = DockStyle.Top, Height = 62, BackColor = Ui.HeaderBg, Padding = new Padding(18, 0, 18, 0) };
             //圆角徽标 + 「村」字
-            Panel bar = new Panel();
+            Panel 徽标 = new Panel();
             Font 标志字 = new Font(Ui.FontName, 14, FontStyle.Bold);
-            bar.Width = 34; bar.Height = 34; bar.Left = 18; bar.Top = 14;
-            bar.BackColor = Ui.HeaderBg;
-            bar.Paint += delegate(object s, PaintEventArgs e)
+            徽标.Width = 34; 徽标.Height = 34; 徽标.Left = 18; 徽标.Top = 14;
+            徽标.BackColor = Ui.HeaderBg;
+            徽标.Paint += delegate(object s, PaintEventArgs e)
             {
                 e.Graphics.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
                 Draw2D.Fill(e.Graphics, new Rectangle(0, 0, 33, 33), 9, Ui.Primary);
                 Draw2D.Center(e.Graphics, "村", 标志字, Color.White, new Rectangle(0, 0, 34, 34));
             };
-            _header.Controls.Add(bar);
+            _header.Controls.Add(徽标);
             _header.Controls.Add(new Label { Text = "村务管理系统", Font = Ui.FH1, ForeColor = Ui.TextMain, AutoSize = true, Left = 64, Top = 19 });
 
             FlowLayoutPanel right = new FlowLayoutPanel
