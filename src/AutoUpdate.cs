@@ -103,13 +103,10 @@ namespace Talvira
                 if (宿主 == null || 宿主.IsDisposed || !宿主.IsHandleCreated) return;
                 try
                 {
-                    var 窗 = 宿主;
-                    var r = 结果;
-                    string 错 = 错误;
-                    窗.BeginInvoke((Action)(delegate()
+                    宿主.BeginInvoke((Action)(delegate()
                     {
-                        if (窗.IsDisposed || !窗.IsHandleCreated) return;
-                        处理结果(r, 错, 手动);
+                        if (宿主.IsDisposed || !宿主.IsHandleCreated) return;
+                        处理结果(结果, 错误, 手动);
                     }));
                 }
                 catch (Exception) { }
