@@ -18,11 +18,11 @@ namespace Talvira
     // 机制：
     //   ① 向服务器查询更新信息（version_code/version_name/download_url/md5/force/note/size）；
     //   ② 有新版本时弹个小进度窗口下载新 .exe 到 %TEMP%，核对大小和 MD5，对上了才往下走；
-    //   ③ 写一小段 %TEMP%\cunwei-update-*.bat：等当前进程退出 -> 把旧 exe 覆盖掉 -> 重新启动；
+    //   ③ 写一小段 %TEMP%\talvira-update-*.bat：等当前进程退出 -> 把旧 exe 覆盖掉 -> 重新启动；
     //      等待用 ping -n 2 127.0.0.1 代替 timeout；
     //   ④ 启动这个 bat，当前进程 Environment.Exit(0)。
     //
-    // bat 覆盖失败时写 UPDATE_FAILED 到 %TEMP%\cunwei-update.log，
+    // bat 覆盖失败时写 UPDATE_FAILED 到 %TEMP%\talvira-update.log，
     // 下次启动时由 查上次结果() 给一条 Ui.Warn —— 不静默吃掉错误。
     internal static class 在线升级
     {
@@ -421,7 +421,7 @@ namespace Talvira
         //   ① 用 tasklist 等正在跑的进程退出，每轮用 ping -n 2 127.0.0.1 >nul 代替 timeout 等一下；
         //   ② copy 覆盖旧 exe，失败就隔一下再试，最多 15 次；
         //   ③ 成功后 start 新的，删掉下载的文件和脚本自己；
-        //   ④ 失败时写标记 UPDATE_FAILED 到 %TEMP%\cunwei-update.log，
+        //   ④ 失败时写标记 UPDATE_FAILED 到 %TEMP%\talvira-update.log，
         //      让下次启动的 查上次结果() 能看到并反馈
         public static string 写替换脚本(string 当前exe, string 新文件)
         {
