@@ -270,10 +270,10 @@ namespace Talvira
                 _valueUnit = valueUnit;
                 _color = color;
 
-                var title0 = Ui.CardTitle(title);
-                title0.Left = 14;
-                title0.Top = 10;
-                Controls.Add(title0);
+                var titleLbl = Ui.CardTitle(title);
+                titleLbl.Left = 14;
+                titleLbl.Top = 10;
+                Controls.Add(titleLbl);
 
                 _empty = new Label
                 {
