@@ -361,8 +361,8 @@ namespace Talvira {
                     new Rectangle(r.X + 11, r.Y, r.Width - 18, r.Height), 字, fmt);
             };
             _list.MouseMove += delegate(object s, MouseEventArgs e) {
-                var i2 = _list.IndexFromPoint(e.Location);
-                if (i2 != _悬停) { _悬停 = i2; _list.Invalidate(); }
+                var 行 = _list.IndexFromPoint(e.Location);
+                if (行 != _悬停) { _悬停 = 行; _list.Invalidate(); }
             };
             _list.MouseLeave += delegate {
                 _悬停 = -1;
