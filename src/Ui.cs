@@ -527,9 +527,9 @@ namespace Talvira
                 f.Controls.Add(ok); f.Controls.Add(no);
                 f.AcceptButton = ok; f.CancelButton = no;
                 if (f.ShowDialog() != DialogResult.OK) return null;
-                int 翻 = lb.SelectedIndex;
-                if (翻 < 0 || 翻 >= keys.Count) return null;
-                return keys[翻];
+                int 序 = lb.SelectedIndex;
+                if (序 < 0 || 序 >= keys.Count) return null;
+                return keys[序];
             }
         }
 
