@@ -12,7 +12,6 @@ namespace Talvira
     //   一聚焦就撤掉。
     public sealed class TileInput : Control
     {
-        private const int 钮宽 = 34;
         public const int 日历钮宽 = 34;
 
         private readonly TextBox _edit;
@@ -81,7 +80,7 @@ namespace Talvira
 
         public Rectangle 日历钮区域
         {
-            get { return new Rectangle(Width - 钮宽, 1, 钮宽 - 1, Height - 2); }
+            get { return new Rectangle(Width - 日历钮宽, 1, 日历钮宽 - 1, Height - 2); }
         }
 
         // 点在不在右侧日历按钮上。窗口靠它知道点击是不是发给了按钮。
