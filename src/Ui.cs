@@ -535,7 +535,7 @@ namespace Talvira
 
         public static Button Button(string text, bool primary)
         {
-            return new TileButton { Text = text, Font = FBody, Height = 30, Width = 84, Margin = new Padding(0, 0, 12, 0), 圆角 = 6, Kind = ButtonKindOf(text, primary) };
+            return new TileButton { Text = text, Font = FBody, Height = 30, Width = 84, Margin = new Padding(0, 0, 按钮间距, 0), 圆角 = CornerSm, Kind = ButtonKindOf(text, primary) };
         }
 
         // 按文字判定按钮样式：删除类为危险色，导出/打印类为柔和色，其余为线框
