@@ -183,7 +183,7 @@ namespace Talvira
         {
             int 那天星期 = (int)_显示月.DayOfWeek;
             DateTime 起点 = _显示月.AddDays(-那天星期);
-            for (int i = 0; i < 42; i++)
+            for (int i = 0; i < 格数; i++)
             {
                 _格[i] = 起点.AddDays(i);
             }
@@ -306,7 +306,7 @@ namespace Talvira
         private void 画格子(Graphics g)
         {
             DateTime 今天 = DateTime.Today;
-            for (int i = 0; i < 42; i++)
+            for (int i = 0; i < 格数; i++)
             {
                 DateTime d = _格[i];
                 Rectangle 格 = 格区(i);
@@ -370,7 +370,7 @@ namespace Talvira
             int 格 = -1;
             if (钮 < 0)
             {
-                for (int i = 0; i < 42; i++)
+                for (int i = 0; i < 格数; i++)
                 {
                     if (格区(i).Contains(e.Location)) { 格 = i; break; }
                 }
@@ -407,7 +407,7 @@ namespace Talvira
             if (钮 == 3) { 点了留空 = true; DialogResult = DialogResult.OK; return; }
             if (钮 == 4) { DialogResult = DialogResult.Cancel; return; }
 
-            for (int i = 0; i < 42; i++)
+            for (int i = 0; i < 格数; i++)
             {
                 if (格区(i).Contains(e.Location))
                 {
