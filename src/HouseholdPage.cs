@@ -10,7 +10,7 @@ namespace Talvira {
     /// 「关键词」是在这一户的成员里挑人，命中哪一户就显示哪一户。
     /// </summary>
     public sealed class HouseholdPage : UserControl, IRefreshable {
-        readonly List<object> _page = new List<object>();
+        readonly List<object> _rows = new List<object>();
         readonly List<string> _columns = new List<string>();
         readonly Dictionary<string, object> _schema = new Dictionary<string, object>();
 
@@ -29,7 +29,7 @@ namespace Talvira {
         TileCombo _pageSize;
 
         int _total;
-        int _no = 1;
+        int _page = 1;
         int _limit = 20;
         bool _suspend;   // 批量设置筛选项时暂时关掉联动
 
@@ -243,7 +243,7 @@ namespace Talvira {
             Fetch(1);
         }
 
-        void Fetch() { if (_suspend) return; Fetch(_no); }
+        void Fetch() { if (_suspend) return; Fetch(_page); }
 
         void Fetch(int 页) {
             if (_suspend) return;
@@ -256,21 +256,21 @@ namespace Talvira {
             if (!Ui.Run(delegate { r = Api.I.HouseholdList(q); }) || r == null) return;
 
             _total = r.Count;
-            _no = 页;
-            _page.Clear();
-            foreach (var row in r.Rows()) _page.Add(row);
-            if (_page.Count == 0 && _total > 0 && 页 > 1) { Fetch(页 - 1); return; }
+            _page = 页;
+            _rows.Clear();
+            foreach (var row in r.Rows()) _rows.Add(row);
+            if (_rows.Count == 0 && _total > 0 && 页 > 1) { Fetch(页 - 1); return; }
             FillGrid();
             UpdatePager();
         }
 
-        void Turn(int delta) { Fetch(_no + delta); }
+        void Turn(int delta) { Fetch(_page + delta); }
         int Pages() { return _total > 0 ? (_total + _limit - 1) / _limit : 1; }
 
         void FillGrid() {
             _grid.SuspendLayout();
             _grid.Rows.Clear();
-            foreach (var o in _page) {
+            foreach (var o in _rows) {
                 var r = Json.Obj(o);
                 int i = _grid.Rows.Add();
                 for (int c = 0; c < _columns.Count && c < _grid.Columns.Count; c++)
@@ -284,19 +284,19 @@ namespace Talvira {
 
         void UpdatePager() {
             int pages = Pages();
-            if (_no > pages) _no = pages;
-            if (_no < 1) _no = 1;
-            _pageText.Text = "共 " + _total + " 户　·　第 " + _no + " / " + pages + " 页";
-            _btnPrev.Enabled = _no > 1;
-            _btnNext.Enabled = _no < pages;
+            if (_page > pages) _page = pages;
+            if (_page < 1) _page = 1;
+            _pageText.Text = "共 " + _total + " 户　·　第 " + _page + " / " + pages + " 页";
+            _btnPrev.Enabled = _page > 1;
+            _btnNext.Enabled = _page < pages;
             if (_countLabel != null) _countLabel.Text = "共 " + _total + " 户";
         }
 
         Dictionary<string, object> Current() {
             if (_grid.CurrentRow == null) return null;
             int i = _grid.CurrentRow.Index;
-            if (i < 0 || i >= _page.Count) return null;
-            return Json.Obj(_page[i]);
+            if (i < 0 || i >= _rows.Count) return null;
+            return Json.Obj(_rows[i]);
         }
 
         void Members() {
