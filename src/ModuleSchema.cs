@@ -88,18 +88,18 @@ namespace Talvira
             string s = item as string;
             if (s != null)
             {
-                SelectOption o1 = new SelectOption();
-                o1.Value = s; o1.Text = s;
-                list.Add(o1);
+                SelectOption fromString = new SelectOption();
+                fromString.Value = s; fromString.Text = s;
+                list.Add(fromString);
                 return;
             }
             Dictionary<string, object> m = item as Dictionary<string, object>;
             if (m == null) return;
-            SelectOption o2 = new SelectOption();
-            o2.Value = Json.Get(m, "value");
-            o2.Text = Json.Get(m, "text");
-            if (o2.Text == "") o2.Text = o2.Value;
-            list.Add(o2);
+            SelectOption fromMap = new SelectOption();
+            fromMap.Value = Json.Get(m, "value");
+            fromMap.Text = Json.Get(m, "text");
+            if (fromMap.Text == "") fromMap.Text = fromMap.Value;
+            list.Add(fromMap);
         }
     }
 
