@@ -33,7 +33,7 @@ namespace Talvira
         }
 
         /// <summary>取单条用的动作名。</summary>
-        public static string GetAct(string module) => module == "bank" ? "get" : "get";
+        public static string GetAct(string module) => "get";
 
         /// <summary>附加参数：农业保险共用 insurance.php，按农作物区分小麦和玉米。</summary>
         public static Dictionary<string, string> ExtraParams(string module)
