@@ -28,8 +28,7 @@ namespace Talvira
         ///          银行特色名册共用 villager.php。</summary>
         public static string ScriptFile(string module)
         {
-            string s = Script(module);
-            return s.Replace("api/", "").Replace(".php", "");
+            return Script(module).Replace("api/", "").Replace(".php", "");
         }
 
         /// <summary>取单条用的动作名。</summary>
