@@ -155,9 +155,9 @@ namespace Talvira
         private void BuildActionBar()
         {
             _actionBar = Ui.ButtonRow();
-            Panel tip = Ui.Bar(52);
-            tip.Dock = DockStyle.Top;
-            tip.Controls.Add(_actionBar);
+            Panel host = Ui.Bar(52);
+            host.Dock = DockStyle.Top;
+            host.Controls.Add(_actionBar);
             _actionBar.BringToFront();
 
             _actionBar.Controls.Add(Action("新增", true, delegate { Add(); }));
@@ -175,7 +175,7 @@ namespace Talvira
             _countLabel.Margin = new Padding(14, 0, 0, 0);
             _actionBar.Controls.Add(_countLabel);
 
-            Controls.Add(tip);
+            Controls.Add(host);
         }
 
         private Button Action(string text, bool primary, EventHandler onClick)
@@ -264,8 +264,8 @@ namespace Talvira
         {
             _cols.Clear();
 
-            List<ColSpec> p = Columns.Of(_info.Key);
-            if (p.Count > 0) _cols.AddRange(p);
+            List<ColSpec> preset = Columns.Of(_info.Key);
+            if (preset.Count > 0) _cols.AddRange(preset);
             if (_cols.Count == 0)
             {
                 foreach (string k in _info.DefaultColumns())
