@@ -481,7 +481,7 @@ namespace Talvira
             return Json.Obj(_rows[i]);
         }
 
-        private int CurrentId(Dictionary<string, object> row)
+        private int RowId(Dictionary<string, object> row)
         {
             return row == null ? 0 : Json.GetInt(row, "id", 0);
         }
@@ -492,7 +492,7 @@ namespace Talvira
             foreach (DataGridViewRow r in _grid.SelectedRows)
             {
                 if (r.Index < 0 || r.Index >= _rows.Count) continue;
-                int id = CurrentId(Json.Obj(_rows[r.Index]));
+                int id = RowId(Json.Obj(_rows[r.Index]));
                 if (id > 0) ids.Add(id);
             }
             return ids;
@@ -512,7 +512,7 @@ namespace Talvira
         {
             Dictionary<string, object> row = Current();
             if (row == null) { Ui.Warn("请先在列表里选中一行。"); return; }
-            int id = CurrentId(row);
+            int id = RowId(row);
             if (id <= 0) { Ui.Warn("这行没有编号，无法修改。\r\n\r\n（汇总视图的行是归并出来的，不是一条真实记录 —— 请把「查看方式」切回「明细」再改。）"); return; }
             Dictionary<string, string> extra = Api.ModuleExtra(_info.Key);
             if (ModuleRoute.HasYear(_info.Key) && SelectedYear() > 0) extra["year"] = SelectedYear().ToString(System.Globalization.CultureInfo.InvariantCulture);
@@ -523,7 +523,7 @@ namespace Talvira
         {
             Dictionary<string, object> row = Current();
             if (row == null) { Ui.Warn("请先在列表里选中一行。"); return; }
-            int id = CurrentId(row); if (id <= 0) return;
+            int id = RowId(row); if (id <= 0) return;
             string name = Json.Get(row, "name");
             if (!Ui.Confirm("确定要删除" + (name == "" ? "这条记录" : "「" + name + "」的这条记录") + "吗？\r\n删除后无法撤销。")) return;
             if (Ui.Run(delegate { Api.I.Call(_info.Script, "delete", Api.A("id", Api.S(id)), true); })) Fetch(_page);

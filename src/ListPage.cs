@@ -423,13 +423,13 @@ namespace Talvira
             return Json.Obj(_rows[i]);
         }
 
-        private string CurrentName(Dictionary<string, object> row)
+        private string RowName(Dictionary<string, object> row)
         {
             string n = Json.Get(row, "name");
             return n == "" ? "这条记录" : "「" + n + "」";
         }
 
-        private int CurrentId(Dictionary<string, object> row)
+        private int RowId(Dictionary<string, object> row)
         {
             return row == null ? 0 : Json.GetInt(row, "id", 0);
         }
@@ -440,7 +440,7 @@ namespace Talvira
             foreach (DataGridViewRow r in _grid.SelectedRows)
             {
                 if (r.Index < 0 || r.Index >= _rows.Count) continue;
-                int id = CurrentId(Json.Obj(_rows[r.Index]));
+                int id = RowId(Json.Obj(_rows[r.Index]));
                 if (id > 0) ids.Add(id);
             }
             return ids;
@@ -455,7 +455,7 @@ namespace Talvira
         {
             Dictionary<string, object> row = Current();
             if (row == null) { Ui.Warn("请先在列表里选中一行。"); return; }
-            int id = CurrentId(row);
+            int id = RowId(row);
             if (id <= 0) { Ui.Warn("这行记录没有编号，无法修改。"); return; }
 
             if (RecordForm.Open(_info, Api.ScriptOf(_info.Key), id)) LoadPage(_page);
@@ -465,10 +465,10 @@ namespace Talvira
         {
             Dictionary<string, object> row = Current();
             if (row == null) { Ui.Warn("请先在列表里选中一行。"); return; }
-            int id = CurrentId(row);
+            int id = RowId(row);
             if (id <= 0) return;
 
-            if (!Ui.Confirm("确定要删除 " + CurrentName(row) + " 吗？\r\n删除后无法撤销。")) return;
+            if (!Ui.Confirm("确定要删除 " + RowName(row) + " 吗？\r\n删除后无法撤销。")) return;
 
             string script = Api.ScriptOf(_info.Key);
             bool ok = Ui.Run(delegate { Api.I.Call(script, "delete", Api.A("id", Api.S(id)), true); });
@@ -497,7 +497,7 @@ namespace Talvira
         {
             Dictionary<string, object> row = Current();
             if (row == null) { Ui.Warn("请先在列表里选中一行。"); return; }
-            int id = CurrentId(row);
+            int id = RowId(row);
             if (id <= 0) return;
 
             using (PhotoDialog d = new PhotoDialog(_info.Key, id, Json.Get(row, "name")))
@@ -510,7 +510,7 @@ namespace Talvira
         {
             Dictionary<string, object> row = Current();
             if (row == null) { Ui.Warn("请先在列表里选中一行再套打。"); return; }
-            int id = CurrentId(row);
+            int id = RowId(row);
             if (id <= 0) return;
 
             TemplatePicker.PickAndPrint(_info.Key, id, Json.Get(row, "name"), this);
