@@ -73,10 +73,10 @@ namespace Talvira
         {
             _filterBar = Ui.FilterBar();
 
-            var h = _info.SearchHint == "" ? "姓名／身份证／地块编码" : _info.SearchHint;
+            var hint = _info.SearchHint == "" ? "姓名／身份证／地块编码" : _info.SearchHint;
             _kw = Ui.Input(190);
             var tip = new ToolTip();
-            tip.SetToolTip(_kw, "可按" + h + "检索");
+            tip.SetToolTip(_kw, "可按" + hint + "检索");
             _kw.KeyDown += delegate(object s, KeyEventArgs e)
             { if (e.KeyCode == Keys.Return) { Fetch(1); e.SuppressKeyPress = true; } };
             _filterBar.Controls.Add(Ui.Filter("关键字", _kw));
