@@ -318,14 +318,14 @@ namespace Talvira
                     else if (key == "village_group") box = _group;
                     else if (key == "status") box = _personStatus;
                     if (box == null) continue;
-                    List<SelectOption> rb = new List<SelectOption>();
+                    List<SelectOption> options = new List<SelectOption>();
                     foreach (object opt in Json.SubArr(o, "options"))
                     {
                         Dictionary<string, object> m = Json.Obj(opt);
-                        rb.Add(new SelectOption { Value = Json.Get(m, "value"), Text = Json.Get(m, "text") });
+                        options.Add(new SelectOption { Value = Json.Get(m, "value"), Text = Json.Get(m, "text") });
                     }
                     box.Items.Clear();
-                    foreach (SelectOption x in 补空档(rb)) box.Items.Add(x);
+                    foreach (SelectOption x in 补空档(options)) box.Items.Add(x);
                     box.SelectedIndex = 0;
                     string 默认 = Json.Get(o, "default");
                     if (key == "status" && 默认 != "")
@@ -350,15 +350,15 @@ namespace Talvira
             加选(q, "bank_type", _bank);
             加选(q, "gender", _gender);
             加选(q, "village_group", _group);
-            SelectOption at = _personStatus.SelectedItem as SelectOption;
-            if (at != null && at.Value != "" && at.Value != "全部")
+            SelectOption status = _personStatus.SelectedItem as SelectOption;
+            if (status != null && status.Value != "" && status.Value != "全部")
             {
-                q["status"] = at.Value;
-                q["state"] = at.Value;
+                q["status"] = status.Value;
+                q["state"] = status.Value;
             }
-            string af = _ageFrom.Text.Trim(), at2 = _ageTo.Text.Trim();
+            string af = _ageFrom.Text.Trim(), at = _ageTo.Text.Trim();
             if (af != "") q["age_from"] = af;
-            if (at2 != "") q["age_to"] = at2;
+            if (at != "") q["age_to"] = at;
             return q;
         }
 
@@ -493,11 +493,11 @@ namespace Talvira
                 f.BackColor = Ui.CardBg;
                 f.ShowIcon = false;
 
-                Label l1 = Ui.Label("发卡银行");
-                l1.ForeColor = Ui.TextMuted;
-                l1.Left = 24;
-                l1.Top = 22;
-                f.Controls.Add(l1);
+                Label bankLabel = Ui.Label("发卡银行");
+                bankLabel.ForeColor = Ui.TextMuted;
+                bankLabel.Left = 24;
+                bankLabel.Top = 22;
+                f.Controls.Add(bankLabel);
                 TileCombo box = Ui.Combo(400);
                 box.Left = 24;
                 box.Top = 44;
@@ -507,11 +507,11 @@ namespace Talvira
                 SelectCombo(box, bankType);
                 f.Controls.Add(box);
 
-                Label l2 = Ui.Label("社保卡号（数字或字母，8～50 位）");
-                l2.ForeColor = Ui.TextMuted;
-                l2.Left = 24;
-                l2.Top = 82;
-                f.Controls.Add(l2);
+                Label cardLabel = Ui.Label("社保卡号（数字或字母，8～50 位）");
+                cardLabel.ForeColor = Ui.TextMuted;
+                cardLabel.Left = 24;
+                cardLabel.Top = 82;
+                f.Controls.Add(cardLabel);
                 TextBox num = Ui.TextBox(400);
                 num.Left = 24;
                 num.Top = 104;
