@@ -47,7 +47,7 @@ public static class GridUtil
         {
             DataGridViewColumn col = g.Columns[c];
             if (!col.Visible) continue;
-            int 头宽 = 表头宽度(g, col, 头);
+            int 列宽 = 表头宽度(g, col, 头);
             int 行数 = Math.Min(g.Rows.Count, 300);
             for (int r = 0; r < 行数; r++)
             {
@@ -55,13 +55,13 @@ public static class GridUtil
                 string s = v == null ? "" : v.ToString();
                 if (s == "") continue;
                 int w = TextRenderer.MeasureText(s, 格).Width + CellPadding;
-                if (w > 头宽) 头宽 = w;
-                if (头宽 >= 最大宽) break;
+                if (w > 列宽) 列宽 = w;
+                if (列宽 >= 最大宽) break;
             }
-            if (头宽 < 最小宽) 头宽 = 最小宽;
-            if (头宽 > 最大宽) 头宽 = 最大宽;
-            col.Width = 头宽;
-            col.MinimumWidth = Math.Min(头宽, 最小宽);
+            if (列宽 < 最小宽) 列宽 = 最小宽;
+            if (列宽 > 最大宽) 列宽 = 最大宽;
+            col.Width = 列宽;
+            col.MinimumWidth = Math.Min(列宽, 最小宽);
         }
         g.ResumeLayout();
         铺满(g, 最大宽);
@@ -251,7 +251,7 @@ public static class GridUtil
             if (g.Columns[i].Visible) { 头.Add(g.Columns[i].HeaderText.Replace("\n", "").Trim()); 列.Add(i); }
         if (头.Count == 0) { Ui.Warn("这一页没有可导出的列。"); return ""; }
 
-        List<List<string>> bk = new List<List<string>>();
+        List<List<string>> 数据 = new List<List<string>>();
         for (i = 0; i < g.Rows.Count; i++)
         {
             List<string> r = new List<string>();
@@ -260,11 +260,11 @@ public static class GridUtil
                 object v = g.Rows[i].Cells[列[j]].Value;
                 r.Add(v == null ? "" : v.ToString());
             }
-            bk.Add(r);
+            数据.Add(r);
         }
 
-        byte[] xml;
-        try { xml = Xlsx.Build(title, title, 头, bk); }
+        byte[] xlsx;
+        try { xlsx = Xlsx.Build(title, title, 头, 数据); }
         catch (Exception ex) { Ui.Warn("生成 Excel 失败：" + ex.Message); return ""; }
 
         using (SaveFileDialog dlg = new SaveFileDialog())
@@ -275,7 +275,7 @@ public static class GridUtil
             dlg.DefaultExt = "xlsx";
             dlg.AddExtension = true;
             if (dlg.ShowDialog() != DialogResult.OK) return "";
-            try { File.WriteAllBytes(dlg.FileName, xml); }
+            try { File.WriteAllBytes(dlg.FileName, xlsx); }
             catch (Exception ex) { Ui.Warn("写文件失败：" + ex.Message + "\r\n\r\n多半是这个文件正被 Excel 打开着，关掉再试一次。"); return ""; }
             return dlg.FileName;
         }
