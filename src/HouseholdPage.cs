@@ -327,20 +327,20 @@ namespace Talvira {
 
                 var footer = Ui.Bar(54);
                 footer.Dock = DockStyle.Bottom;
-                var br = new FlowLayoutPanel();
-                br.Dock = DockStyle.Right;
-                br.FlowDirection = FlowDirection.RightToLeft;
-                br.WrapContents = false;
-                br.AutoSize = true;
-                br.AutoSizeMode = AutoSizeMode.GrowAndShrink;
-                br.Padding = new Padding(0, 12, 14, 0);
-                br.BackColor = Ui.CardBg;
-                footer.Controls.Add(br);
+                var footerRight = new FlowLayoutPanel();
+                footerRight.Dock = DockStyle.Right;
+                footerRight.FlowDirection = FlowDirection.RightToLeft;
+                footerRight.WrapContents = false;
+                footerRight.AutoSize = true;
+                footerRight.AutoSizeMode = AutoSizeMode.GrowAndShrink;
+                footerRight.Padding = new Padding(0, 12, 14, 0);
+                footerRight.BackColor = Ui.CardBg;
+                footer.Controls.Add(footerRight);
 
                 var close = Ui.Small("关闭", true);
                 close.Anchor = AnchorStyles.Left;
                 close.DialogResult = DialogResult.Cancel;
-                br.Controls.Add(close);
+                footerRight.Controls.Add(close);
 
                 dlg.Controls.Add(footer);
                 dlg.CancelButton = close;
