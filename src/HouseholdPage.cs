@@ -356,8 +356,7 @@ namespace Talvira {
                 列(g, "address", "家庭住址", 240);
 
                 var cols = new List<string>();
-                var heads = new List<string>();
-                foreach (DataGridViewColumn c in g.Columns) { cols.Add(c.Name); heads.Add(c.HeaderText); }
+                foreach (DataGridViewColumn c in g.Columns) { cols.Add(c.Name); }
                 foreach (var o in 成员) {
                     var r = Json.Obj(o);
                     int i = g.Rows.Add();
