@@ -130,7 +130,7 @@ namespace Talvira
 
         private void Reload()
         {
-            var args = new System.Collections.Generic.Dictionary<string, string>();
+            var args = new Dictionary<string, string>();
             args["module"] = _module;
             args["record_id"] = _recordId.ToString(System.Globalization.CultureInfo.InvariantCulture);
 
@@ -185,7 +185,7 @@ namespace Talvira
             if (photoId <= 0) return;
 
             byte[] bytes = null;
-            var args = new System.Collections.Generic.Dictionary<string, string>();
+            var args = new Dictionary<string, string>();
             args["id"] = photoId.ToString(System.Globalization.CultureInfo.InvariantCulture);
             bool ok = Ui.Run(() => { bytes = Api.I.DownloadBytes("api/mobile.php", args); });
             if (!ok || bytes == null || bytes.Length == 0) return;
@@ -237,7 +237,7 @@ namespace Talvira
             if (m == null) { Ui.Warn("请先在左侧选中一张照片。"); return; }
             if (!Ui.Confirm("确定要删除这张照片吗？\r\n服务端会连同磁盘上的源文件一起删除，无法撤销。")) return;
 
-            var args = new System.Collections.Generic.Dictionary<string, string>();
+            var args = new Dictionary<string, string>();
             args["id"] = Json.GetInt(m, "id", 0).ToString(System.Globalization.CultureInfo.InvariantCulture);
             bool ok = Ui.Run(() => { Api.I.Call("api/mobile.php", "photo_delete", args, true); });
             if (ok)
