@@ -99,8 +99,8 @@ namespace Talvira
                 if (!Ui.Run(delegate { ret = Api.I.Call(_script, "get", args, false); }) || ret == null) { _failed = true; Close(); return; }
                 Dictionary<string, object> rec = ret.Map();
                 foreach (KeyValuePair<string, object> kv in rec) _record[kv.Key] = kv.Value;
-                string nm = Json.Get(rec, "name");
-                if (nm != "") Text = "修改" + _info.Label + "：" + nm;
+                string name = Json.Get(rec, "name");
+                if (name != "") Text = "修改" + _info.Label + "：" + name;
             }
 
             BuildFields();
