@@ -28,12 +28,11 @@ namespace Talvira
         ///          银行特色名册共用 villager.php。</summary>
         public static string ScriptFile(string module)
         {
-            string s = Script(module);
-            return s.Replace("api/", "").Replace(".php", "");
+            return Script(module).Replace("api/", "").Replace(".php", "");
         }
 
         /// <summary>取单条用的动作名。</summary>
-        public static string GetAct(string module) => module == "bank" ? "get" : "get";
+        public static string GetAct(string module) => "get";
 
         /// <summary>附加参数：农业保险共用 insurance.php，按农作物区分小麦和玉米。</summary>
         public static Dictionary<string, string> ExtraParams(string module)

@@ -4,7 +4,7 @@ using System.Globalization;
 using System.Windows.Forms;
 
 namespace Talvira
-{//第 4 部分：动态表单（字段/选项/筛选项的数据模型）。字段来自服务器，本文件不依赖具体模块。
+{//动态表单（字段/选项/筛选项的数据模型）。字段来自服务器，本文件不依赖具体模块。
 
     //下拉框选项：Value 是存进库里的原始值，Text 是显示给人看的文字。
     //两者经常一样（性别那种），但码表里经常是「代码→中文」（政治面貌只存代码）。
@@ -88,18 +88,18 @@ namespace Talvira
             string s = item as string;
             if (s != null)
             {
-                SelectOption o1 = new SelectOption();
-                o1.Value = s; o1.Text = s;
-                list.Add(o1);
+                SelectOption fromString = new SelectOption();
+                fromString.Value = s; fromString.Text = s;
+                list.Add(fromString);
                 return;
             }
             Dictionary<string, object> m = item as Dictionary<string, object>;
             if (m == null) return;
-            SelectOption o2 = new SelectOption();
-            o2.Value = Json.Get(m, "value");
-            o2.Text = Json.Get(m, "text");
-            if (o2.Text == "") o2.Text = o2.Value;
-            list.Add(o2);
+            SelectOption fromMap = new SelectOption();
+            fromMap.Value = Json.Get(m, "value");
+            fromMap.Text = Json.Get(m, "text");
+            if (fromMap.Text == "") fromMap.Text = fromMap.Value;
+            list.Add(fromMap);
         }
     }
 
