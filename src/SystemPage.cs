@@ -173,11 +173,11 @@ namespace Talvira
         public SystemPage(string 角色)
         {
             _角色 = 角色;
-            var allowAll = 角色 != "";
+            var filterByRole = 角色 != "";
             for (var i = 0; i < 页键.Length; i++)
             {
                 var roles = 页权限[i];
-                if (!allowAll || roles.Length == 0 || Array.IndexOf(roles, 角色) >= 0) _可见.Add(i);
+                if (!filterByRole || roles.Length == 0 || Array.IndexOf(roles, 角色) >= 0) _可见.Add(i);
             }
 
             BuildUi();
