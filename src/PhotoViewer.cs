@@ -323,11 +323,11 @@ namespace Talvira
             bar.Dock = DockStyle.Bottom;
             bar.Padding = new Padding(14, 0, 14, 0);
 
-            var right = new FlowLayoutPanel {
+            var btns = new FlowLayoutPanel {
                 Dock = DockStyle.Fill, FlowDirection = FlowDirection.LeftToRight,
                 WrapContents = false, BackColor = Ui.CardBg,
             };
-            bar.Controls.Add(right);
+            bar.Controls.Add(btns);
 
             _info = Ui.Muted("");
             _info.Dock = DockStyle.Right; _info.AutoSize = false; _info.Width = 340;
@@ -337,22 +337,22 @@ namespace Talvira
             Button prev = Ui.Small("◀ 上一张", false);
             prev.Margin = new Padding(0, 13, 8, 0);
             prev.Click += (s, e) => Step(-1);
-            right.Controls.Add(prev);
+            btns.Controls.Add(prev);
 
             Button next = Ui.Small("下一张 ▶", false);
             next.Margin = new Padding(0, 13, 8, 0);
             next.Click += (s, e) => Step(1);
-            right.Controls.Add(next);
+            btns.Controls.Add(next);
 
             Button save = Ui.Small("另存到本地", true);
             save.Margin = new Padding(0, 13, 8, 0);
             save.Click += (s, e) => Save();
-            right.Controls.Add(save);
+            btns.Controls.Add(save);
 
             Button close = Ui.Small("关闭", false);
             close.Margin = new Padding(0, 13, 0, 0);
             close.DialogResult = DialogResult.Cancel;
-            right.Controls.Add(close);
+            btns.Controls.Add(close);
 
             _btnPrev = prev; _btnNext = next;
             CancelButton = close;
