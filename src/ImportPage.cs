@@ -380,7 +380,7 @@ namespace Talvira
             _grid.SuspendLayout();
             _grid.Rows.Clear();
             _grid.Columns.Clear();
-            for (int c0 = 0; c0 < keys.Count; c0++) _grid.Columns.Add(keys[c0], titles[c0]);
+            for (int c = 0; c < keys.Count; c++) _grid.Columns.Add(keys[c], titles[c]);
             foreach (object o in Json.SubArr(res, "preview"))
             {
                 Dictionary<string, object> r = Json.Obj(o);
