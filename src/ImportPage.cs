@@ -389,7 +389,7 @@ namespace Talvira
             }
             GridUtil.Center(_grid);
             GridUtil.LeftAlign(_grid, "note");
-            GridUtil.Fit(_grid, 64, 360);
+            GridUtil.Fit(_grid, GridUtil.MinWidth, GridUtil.MaxWidth);
             _grid.ClearSelection();
             _grid.ResumeLayout();
         }
@@ -420,7 +420,7 @@ namespace Talvira
             _errTitle.Text = title;
             GridUtil.Center(_errGrid);
             GridUtil.LeftAlign(_errGrid, "msg");
-            GridUtil.Fit(_errGrid, 64, 360);
+            GridUtil.Fit(_errGrid, GridUtil.MinWidth, GridUtil.MaxWidth);
             _errGrid.ClearSelection();
             _errPanel.Visible = true;
             _errGrid.ResumeLayout();

@@ -253,7 +253,7 @@ namespace Talvira
             }
             GridUtil.Center(_grid);
             GridUtil.LeftAlign(_grid, "detail");
-            GridUtil.Fit(_grid, 64, 520);
+            GridUtil.Fit(_grid, GridUtil.MinWidth, 520);
             _grid.ClearSelection();
             _grid.ResumeLayout();
             _suspend = true;

@@ -320,7 +320,7 @@ namespace Talvira
                 _grid.Rows[row].Tag = it;
             }
             GridUtil.Center(_grid);
-            GridUtil.Fit(_grid, 64, 360);
+            GridUtil.Fit(_grid, GridUtil.MinWidth, GridUtil.MaxWidth);
             _grid.ClearSelection();
             _grid.ResumeLayout();
         }

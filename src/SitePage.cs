@@ -176,7 +176,7 @@ namespace Talvira
             }
             GridUtil.Center(_grid);
             GridUtil.LeftAlign(_grid, "remark");
-            GridUtil.Fit(_grid, 64, 360);
+            GridUtil.Fit(_grid, GridUtil.MinWidth, GridUtil.MaxWidth);
             _grid.ClearSelection();
             _grid.ResumeLayout();
 
