@@ -380,7 +380,7 @@ namespace Talvira
             _grid.SuspendLayout();
             _grid.Rows.Clear();
             _grid.Columns.Clear();
-            for (int c0 = 0; c0 < keys.Count; c0++) _grid.Columns.Add(keys[c0], titles[c0]);
+            for (int c = 0; c < keys.Count; c++) _grid.Columns.Add(keys[c], titles[c]);
             foreach (object o in Json.SubArr(res, "preview"))
             {
                 Dictionary<string, object> r = Json.Obj(o);
@@ -389,7 +389,7 @@ namespace Talvira
             }
             GridUtil.Center(_grid);
             GridUtil.LeftAlign(_grid, "note");
-            GridUtil.Fit(_grid, 64, 360);
+            GridUtil.Fit(_grid, GridUtil.MinWidth, GridUtil.MaxWidth);
             _grid.ClearSelection();
             _grid.ResumeLayout();
         }
@@ -420,7 +420,7 @@ namespace Talvira
             _errTitle.Text = title;
             GridUtil.Center(_errGrid);
             GridUtil.LeftAlign(_errGrid, "msg");
-            GridUtil.Fit(_errGrid, 64, 360);
+            GridUtil.Fit(_errGrid, GridUtil.MinWidth, GridUtil.MaxWidth);
             _errGrid.ClearSelection();
             _errPanel.Visible = true;
             _errGrid.ResumeLayout();
