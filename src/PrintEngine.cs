@@ -581,12 +581,12 @@ namespace Talvira
             /// <summary> 版式参数容错：过小的字号/行高回退为默认值，间距不为负。</summary>
             private static void 归一版式(Doc d)
             {
-                if (d.BodyFont < 8)  d.BodyFont = 16;
-                if (d.LineHeight < 8) d.LineHeight = d.BodyFont * 2;
-                if (d.SignFont < 8)  d.SignFont = d.BodyFont;
-                if (d.NoteFont < 8)  d.NoteFont = d.BodyFont;
-                if (d.TitleFont < 8) d.TitleFont = 24;
-                if (d.SignLine < 8)  d.SignLine = d.SignFont * 2;
+                if (d.BodyFont < 最小字号)  d.BodyFont = 16;
+                if (d.LineHeight < 最小行高) d.LineHeight = d.BodyFont * 2;
+                if (d.SignFont < 最小字号)  d.SignFont = d.BodyFont;
+                if (d.NoteFont < 最小字号)  d.NoteFont = d.BodyFont;
+                if (d.TitleFont < 最小字号) d.TitleFont = 24;
+                if (d.SignLine < 最小行高)  d.SignLine = d.SignFont * 2;
                 if (d.SignGapPx < 0) d.SignGapPx = 0;
             }
 
