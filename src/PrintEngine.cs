@@ -74,7 +74,7 @@ namespace Talvira
             string[] 数字 = { "零", "壹", "贰", "叁", "肆", "伍", "陆", "柒", "捌", "玖" };
             string[] 单位 = { "分", "角", "元", "拾", "佰", "仟", "万", "拾", "佰", "仟", "亿", "拾", "佰", "仟" };
             long yuan = (long)Math.Floor(n);
-            int fen = (int)Math.Round((n - yuan) * 100.0, MidpointRounding.AwayFromZero);
+            int jiaoFen = (int)Math.Round((n - yuan) * 100.0, MidpointRounding.AwayFromZero);
             StringBuilder sb = new StringBuilder();
             if (yuan > 0)
             {
@@ -101,13 +101,13 @@ namespace Talvira
                 }
                 if (!sb.ToString().EndsWith("元")) sb.Append('元');
             }
-            int jiao = fen / 10, fen2 = fen % 10;
-            if (jiao == 0 && fen2 == 0) sb.Append('整');
+            int jiao = jiaoFen / 10, fen = jiaoFen % 10;
+            if (jiao == 0 && fen == 0) sb.Append('整');
             else
             {
                 if (jiao > 0) sb.Append(数字[jiao]).Append('角');
-                else if (yuan > 0 && fen2 > 0) sb.Append('零');
-                if (fen2 > 0) sb.Append(数字[fen2]).Append('分');
+                else if (yuan > 0 && fen > 0) sb.Append('零');
+                if (fen > 0) sb.Append(数字[fen]).Append('分');
             }
             return sb.ToString();
         }
