@@ -236,9 +236,9 @@ namespace Talvira
                         for (; i < txt.Length; i++)
                         {
                             char cc = txt[i];
-                            bool ww = (cc >= '0' && cc <= '9') || (cc >= 'a' && cc <= 'z') || (cc >= 'A' && cc <= 'Z')
+                            bool stillWord = (cc >= '0' && cc <= '9') || (cc >= 'a' && cc <= 'z') || (cc >= 'A' && cc <= 'Z')
                                       || cc == '.' || cc == '-' || cc == '/' || cc == ':' || cc == '%';
-                            if (!ww) break;
+                            if (!stillWord) break;
                         }
                         Seg tk = new Seg();
                         tk.Text = txt.Substring(start, i - start);
