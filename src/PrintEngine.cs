@@ -534,14 +534,14 @@ namespace Talvira
             }
 
             /// <summary> 按分类生成标准标题。 </summary>
-            private static string CategoryTitle(string 口径)
+            private static string CategoryTitle(string 分类)
             {
-                if (口径 == "证明") return "证明";
-                if (口径 == "合同") return "合同";
-                if (口径 == "协议") return "协议";
-                if (口径 == "承诺书") return "承诺书";
-                if (口径 == "申请书") return "申请书";
-                if (口径 == "通知书") return "通知书";
+                if (分类 == "证明") return "证明";
+                if (分类 == "合同") return "合同";
+                if (分类 == "协议") return "协议";
+                if (分类 == "承诺书") return "承诺书";
+                if (分类 == "申请书") return "申请书";
+                if (分类 == "通知书") return "通知书";
                 return "";
             }
 
