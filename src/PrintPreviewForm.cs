@@ -24,8 +24,8 @@ namespace Talvira
         public static Bitmap Render(PrintEngine.Doc doc, PrintEngine.Layout lay, int page, float zoom)
         {
             float s = Scale(zoom);
-            int w = Math.Max(1, (int)Math.Ceiling(595.28f * s));
-            int h = Math.Max(1, (int)Math.Ceiling(841.89f * s));
+            int w = Math.Max(1, (int)Math.Ceiling(PrintEngine.PageW * s));
+            int h = Math.Max(1, (int)Math.Ceiling(PrintEngine.PageH * s));
             Bitmap b = new Bitmap(w, h);
             b.SetResolution(Dpi, Dpi);
             using (Graphics g = Graphics.FromImage(b))
