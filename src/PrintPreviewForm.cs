@@ -115,10 +115,10 @@ namespace Talvira
             右栏.Controls.Add(c关闭);
             工具.SizeChanged += delegate
             {
-                int 中 = 工具.GetPreferredSize(new Size(工具.Width, 0)).Height;
-                if (中 < 30) { 中 = 30; }
-                if (工具.Height != 中) { 工具.Height = 中; }
-                int 条高 = 中 + 24;
+                int 工具高 = 工具.GetPreferredSize(new Size(工具.Width, 0)).Height;
+                if (工具高 < 30) { 工具高 = 30; }
+                if (工具.Height != 工具高) { 工具.Height = 工具高; }
+                int 条高 = 工具高 + 24;
                 if (bar.Height != 条高) { bar.Height = 条高; }
             };
 
