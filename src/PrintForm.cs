@@ -119,11 +119,11 @@ namespace Talvira
             toolbar.Controls.Add(printBtn);
 
             // ---- 左栏：对象 + 字段（字段区自己滚） ----
-            var left0 = new Panel();
-            left0.Dock = DockStyle.Left;
-            left0.Width = 324;
-            left0.BackColor = Ui.CardBg;
-            left0.Padding = new Padding(14, 12, 14, 12);
+            var left = new Panel();
+            left.Dock = DockStyle.Left;
+            left.Width = 324;
+            left.BackColor = Ui.CardBg;
+            left.Padding = new Padding(14, 12, 14, 12);
 
             _fieldPanel = new FlowLayoutPanel();
             _fieldPanel.Dock = DockStyle.Fill;
@@ -131,7 +131,7 @@ namespace Talvira
             _fieldPanel.WrapContents = false;
             _fieldPanel.AutoScroll = true;
             _fieldPanel.Padding = new Padding(0, 4, 0, 0);
-            left0.Controls.Add(_fieldPanel);
+            left.Controls.Add(_fieldPanel);
 
             // 「留空的按手写位打印」是个焦点，要一眼扫到，不埋在滚动区底上
             var itemsTitle = Ui.Label("纸面字段（留空的按手写位打印）");
@@ -139,12 +139,12 @@ namespace Talvira
             itemsTitle.Font = Ui.FBold;
             itemsTitle.Height = 24;
             itemsTitle.Padding = new Padding(0, 8, 0, 0);
-            left0.Controls.Add(itemsTitle);
+            left.Controls.Add(itemsTitle);
 
             var pickArea = new Panel();
             pickArea.Dock = DockStyle.Top;
             pickArea.Height = 186;
-            left0.Controls.Add(pickArea);
+            left.Controls.Add(pickArea);
 
             var srcTitle = Ui.Label("按名册带出（也可以留空手工填写）");
             srcTitle.Font = Ui.FBold;
@@ -243,7 +243,7 @@ namespace Talvira
             _previewHost.Controls.Add(_paper);
 
             Controls.Add(right);
-            Controls.Add(left0);
+            Controls.Add(left);
             Controls.Add(topBar);
         }
 
