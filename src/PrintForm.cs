@@ -386,11 +386,11 @@ namespace Talvira
             DateTime? cur = 日期选择.解析(取值(key), out dt) ? (DateTime?)dt : null;
             日期选择结果 r = 日期选择.选取(this, cur, key);
             if (!r.选了 && !r.清了) return;
-            string text2 = r.清了 ? "" : 日期选择.中文(r.日期);
-            if (_inputs.ContainsKey(key)) _inputs[key].Text = text2;
+            string text = r.清了 ? "" : 日期选择.中文(r.日期);
+            if (_inputs.ContainsKey(key)) _inputs[key].Text = text;
             if (key == "日期" && _inputs.ContainsKey("大写日期"))
                 _inputs["大写日期"].Text = r.清了 ? "" : 日期选择.大写(r.日期);
-            _values[key] = text2;
+            _values[key] = text;
             FieldChanged(null, EventArgs.Empty);
         }
 
