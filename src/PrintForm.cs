@@ -92,7 +92,7 @@ namespace Talvira
             右边.Controls.Add(closeBtn);
             CancelButton = closeBtn;
 
-            toolbar.Controls.Add(Ui.Section("版式")); ((Label)toolbar.Controls[toolbar.Controls.Count - 1]).Margin = new Padding(0, 15, 10, 0);
+            toolbar.Controls.Add(Ui.Section("版式")); toolbar.Controls[toolbar.Controls.Count - 1].Margin = new Padding(0, 15, 10, 0);
             _bodySize = Num(toolbar, "正文", 8, 40);
             _lineHeight = Num(toolbar, "行高", 10, 80);
             _titleSize = Num(toolbar, "标题", 8, 72);
