@@ -67,7 +67,7 @@ namespace Talvira
     }
 
     /// <summary>
-    /// 登记册和月记录打印预览：按 Paper.Render 的实际纸样逐页渲染，所见即所打。
+    /// 套打与模板编辑器的打印预览：按 Paper.Render 的实际纸样逐页渲染，所见即所打。
     /// </summary>
     public sealed class PrintPreviewForm : Form
     {

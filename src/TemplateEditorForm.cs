@@ -38,7 +38,7 @@ namespace Talvira
             Text = id > 0 ? "修改打印模板" : "新增打印模板";
             Font = Ui.FBody;
             BackColor = Ui.PageBg;
-            // 模板是祝文 / 公告 / 讲稿等「长文本」—— 所以纸面给大，操作区给窄
+            // 模板是证明 / 合同 / 通知书等「长文本」—— 所以纸面给大，操作区给窄
             ClientSize = new Size(1120, 780);
             MinimumSize = new Size(980, 680);
             StartPosition = FormStartPosition.CenterParent;
@@ -67,7 +67,7 @@ namespace Talvira
                 BackColor = Ui.CardBg, ForeColor = Ui.TextMain,
                 DetectUrls = false,
                 // 焦点挪去右栏别的控件时，高亮留在正文里 —— 这样改「落款」也看得见
-                // 模板到底有没有那个占位字段（祝文 / 公告里放 {{落款}} 是常有的事）
+                // 模板到底有没有那个占位字段（证明 / 通知书里放 {{落款}} 是常有的事）
                 HideSelection = false,
             };
             _content.TextChanged += (_, __) => { _高亮延时.Stop(); _高亮延时.Start(); };
