@@ -320,10 +320,10 @@ namespace Talvira
 
         private static string 落款摘要(Dictionary<string, object> o)
         {
-            string s1 = Json.Get(o, "sign_org");
-            string s2 = Json.Get(o, "sign_extra");
-            string s = (s1 == "" ? "（用本村落款）" : s1);
-            if (s2 != "") s += " / " + s2;
+            string org = Json.Get(o, "sign_org");
+            string extra = Json.Get(o, "sign_extra");
+            string s = (org == "" ? "（用本村落款）" : org);
+            if (extra != "") s += " / " + extra;
             if (Json.GetInt(o, "sign2_enabled", 0) == 1)
                 s += "　+　" + (Json.Get(o, "sign2_org") == "" ? "上级政府" : Json.Get(o, "sign2_org"));
             return s;
