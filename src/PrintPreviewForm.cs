@@ -14,7 +14,7 @@ namespace Talvira
     {
         public const float Dpi = 96f;
 
-        /// <summary>缩放百分比往它自己的标度换一个倍数。</summary>
+        /// <summary>缩放倍数换算成位图上每 pt 的像素数（zoom × Dpi/72）。</summary>
         public static float Scale(float zoom) { return zoom * Dpi / 72f; }
 
         /// <summary>
