@@ -74,7 +74,7 @@ namespace Talvira
             string[] 数字 = { "零", "壹", "贰", "叁", "肆", "伍", "陆", "柒", "捌", "玖" };
             string[] 单位 = { "分", "角", "元", "拾", "佰", "仟", "万", "拾", "佰", "仟", "亿", "拾", "佰", "仟" };
             long yuan = (long)Math.Floor(n);
-            int fen = (int)Math.Round((n - yuan) * 100.0, MidpointRounding.AwayFromZero);
+            int jiaoFen = (int)Math.Round((n - yuan) * 100.0, MidpointRounding.AwayFromZero);
             StringBuilder sb = new StringBuilder();
             if (yuan > 0)
             {
@@ -101,13 +101,13 @@ namespace Talvira
                 }
                 if (!sb.ToString().EndsWith("元")) sb.Append('元');
             }
-            int jiao = fen / 10, fen2 = fen % 10;
-            if (jiao == 0 && fen2 == 0) sb.Append('整');
+            int jiao = jiaoFen / 10, fen = jiaoFen % 10;
+            if (jiao == 0 && fen == 0) sb.Append('整');
             else
             {
                 if (jiao > 0) sb.Append(数字[jiao]).Append('角');
-                else if (yuan > 0 && fen2 > 0) sb.Append('零');
-                if (fen2 > 0) sb.Append(数字[fen2]).Append('分');
+                else if (yuan > 0 && fen > 0) sb.Append('零');
+                if (fen > 0) sb.Append(数字[fen]).Append('分');
             }
             return sb.ToString();
         }
@@ -236,9 +236,9 @@ namespace Talvira
                         for (; i < txt.Length; i++)
                         {
                             char cc = txt[i];
-                            bool ww = (cc >= '0' && cc <= '9') || (cc >= 'a' && cc <= 'z') || (cc >= 'A' && cc <= 'Z')
+                            bool stillWord = (cc >= '0' && cc <= '9') || (cc >= 'a' && cc <= 'z') || (cc >= 'A' && cc <= 'Z')
                                       || cc == '.' || cc == '-' || cc == '/' || cc == ':' || cc == '%';
-                            if (!ww) break;
+                            if (!stillWord) break;
                         }
                         Seg tk = new Seg();
                         tk.Text = txt.Substring(start, i - start);
@@ -534,14 +534,14 @@ namespace Talvira
             }
 
             /// <summary> 按分类生成标准标题。 </summary>
-            private static string CategoryTitle(string 口径)
+            private static string CategoryTitle(string 分类)
             {
-                if (口径 == "证明") return "证明";
-                if (口径 == "合同") return "合同";
-                if (口径 == "协议") return "协议";
-                if (口径 == "承诺书") return "承诺书";
-                if (口径 == "申请书") return "申请书";
-                if (口径 == "通知书") return "通知书";
+                if (分类 == "证明") return "证明";
+                if (分类 == "合同") return "合同";
+                if (分类 == "协议") return "协议";
+                if (分类 == "承诺书") return "承诺书";
+                if (分类 == "申请书") return "申请书";
+                if (分类 == "通知书") return "通知书";
                 return "";
             }
 
@@ -581,12 +581,12 @@ namespace Talvira
             /// <summary> 版式参数容错：过小的字号/行高回退为默认值，间距不为负。</summary>
             private static void 归一版式(Doc d)
             {
-                if (d.BodyFont < 8)  d.BodyFont = 16;
-                if (d.LineHeight < 8) d.LineHeight = d.BodyFont * 2;
-                if (d.SignFont < 8)  d.SignFont = d.BodyFont;
-                if (d.NoteFont < 8)  d.NoteFont = d.BodyFont;
-                if (d.TitleFont < 8) d.TitleFont = 24;
-                if (d.SignLine < 8)  d.SignLine = d.SignFont * 2;
+                if (d.BodyFont < 最小字号)  d.BodyFont = 16;
+                if (d.LineHeight < 最小行高) d.LineHeight = d.BodyFont * 2;
+                if (d.SignFont < 最小字号)  d.SignFont = d.BodyFont;
+                if (d.NoteFont < 最小字号)  d.NoteFont = d.BodyFont;
+                if (d.TitleFont < 最小字号) d.TitleFont = 24;
+                if (d.SignLine < 最小行高)  d.SignLine = d.SignFont * 2;
                 if (d.SignGapPx < 0) d.SignGapPx = 0;
             }
 

@@ -11,7 +11,7 @@ namespace Talvira
     /// <summary>
     /// 套打 —— 就在程序里面打。
     /// 左边挑对象挑字段，右边是可以直接送去纸上的预览。
-    /// 模板的种类、字体、版式全在「文书模板」里定好，这里跟着带进来，
+    /// 模板的种类、字体、版式全在「打印模板」里定好，这里跟着带进来，
     /// 也可以在这里调一次，顺手存成这个模板的默认（两边是同一个开关）。
     /// </summary>
     public sealed class PrintForm : Form
@@ -92,7 +92,7 @@ namespace Talvira
             右边.Controls.Add(closeBtn);
             CancelButton = closeBtn;
 
-            toolbar.Controls.Add(Ui.Section("版式")); ((Label)toolbar.Controls[toolbar.Controls.Count - 1]).Margin = new Padding(0, 15, 10, 0);
+            toolbar.Controls.Add(Ui.Section("版式")); toolbar.Controls[toolbar.Controls.Count - 1].Margin = new Padding(0, 15, 10, 0);
             _bodySize = Num(toolbar, "正文", 8, 40);
             _lineHeight = Num(toolbar, "行高", 10, 80);
             _titleSize = Num(toolbar, "标题", 8, 72);
@@ -119,11 +119,11 @@ namespace Talvira
             toolbar.Controls.Add(printBtn);
 
             // ---- 左栏：对象 + 字段（字段区自己滚） ----
-            var left0 = new Panel();
-            left0.Dock = DockStyle.Left;
-            left0.Width = 324;
-            left0.BackColor = Ui.CardBg;
-            left0.Padding = new Padding(14, 12, 14, 12);
+            var left = new Panel();
+            left.Dock = DockStyle.Left;
+            left.Width = 324;
+            left.BackColor = Ui.CardBg;
+            left.Padding = new Padding(14, 12, 14, 12);
 
             _fieldPanel = new FlowLayoutPanel();
             _fieldPanel.Dock = DockStyle.Fill;
@@ -131,7 +131,7 @@ namespace Talvira
             _fieldPanel.WrapContents = false;
             _fieldPanel.AutoScroll = true;
             _fieldPanel.Padding = new Padding(0, 4, 0, 0);
-            left0.Controls.Add(_fieldPanel);
+            left.Controls.Add(_fieldPanel);
 
             // 「留空的按手写位打印」是个焦点，要一眼扫到，不埋在滚动区底上
             var itemsTitle = Ui.Label("纸面字段（留空的按手写位打印）");
@@ -139,12 +139,12 @@ namespace Talvira
             itemsTitle.Font = Ui.FBold;
             itemsTitle.Height = 24;
             itemsTitle.Padding = new Padding(0, 8, 0, 0);
-            left0.Controls.Add(itemsTitle);
+            left.Controls.Add(itemsTitle);
 
             var pickArea = new Panel();
             pickArea.Dock = DockStyle.Top;
             pickArea.Height = 186;
-            left0.Controls.Add(pickArea);
+            left.Controls.Add(pickArea);
 
             var srcTitle = Ui.Label("按名册带出（也可以留空手工填写）");
             srcTitle.Font = Ui.FBold;
@@ -243,7 +243,7 @@ namespace Talvira
             _previewHost.Controls.Add(_paper);
 
             Controls.Add(right);
-            Controls.Add(left0);
+            Controls.Add(left);
             Controls.Add(topBar);
         }
 
@@ -386,11 +386,11 @@ namespace Talvira
             DateTime? cur = 日期选择.解析(取值(key), out dt) ? (DateTime?)dt : null;
             日期选择结果 r = 日期选择.选取(this, cur, key);
             if (!r.选了 && !r.清了) return;
-            string text2 = r.清了 ? "" : 日期选择.中文(r.日期);
-            if (_inputs.ContainsKey(key)) _inputs[key].Text = text2;
+            string text = r.清了 ? "" : 日期选择.中文(r.日期);
+            if (_inputs.ContainsKey(key)) _inputs[key].Text = text;
             if (key == "日期" && _inputs.ContainsKey("大写日期"))
                 _inputs["大写日期"].Text = r.清了 ? "" : 日期选择.大写(r.日期);
-            _values[key] = text2;
+            _values[key] = text;
             FieldChanged(null, EventArgs.Empty);
         }
 
@@ -471,7 +471,7 @@ namespace Talvira
         }
 
         /// <summary>
-        /// 把当前这组版式存成这个模板的默认值（和「文书模板」里改版式是同一个模板、同一张表）。
+        /// 把当前这组版式存成这个模板的默认值（和「打印模板」里改版式是同一个模板、同一张表）。
         /// 只改版式那几项，正文一个字不动。
         /// </summary>
         void SaveLayout()

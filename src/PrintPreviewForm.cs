@@ -14,7 +14,7 @@ namespace Talvira
     {
         public const float Dpi = 96f;
 
-        /// <summary>缩放百分比往它自己的标度换一个倍数。</summary>
+        /// <summary>缩放倍数换算成位图上每 pt 的像素数（zoom × Dpi/72）。</summary>
         public static float Scale(float zoom) { return zoom * Dpi / 72f; }
 
         /// <summary>
@@ -24,8 +24,8 @@ namespace Talvira
         public static Bitmap Render(PrintEngine.Doc doc, PrintEngine.Layout lay, int page, float zoom)
         {
             float s = Scale(zoom);
-            int w = Math.Max(1, (int)Math.Ceiling(595.28f * s));
-            int h = Math.Max(1, (int)Math.Ceiling(841.89f * s));
+            int w = Math.Max(1, (int)Math.Ceiling(PrintEngine.PageW * s));
+            int h = Math.Max(1, (int)Math.Ceiling(PrintEngine.PageH * s));
             Bitmap b = new Bitmap(w, h);
             b.SetResolution(Dpi, Dpi);
             using (Graphics g = Graphics.FromImage(b))
@@ -67,7 +67,7 @@ namespace Talvira
     }
 
     /// <summary>
-    /// 登记册和月记录打印预览：按 Paper.Render 的实际纸样逐页渲染，所见即所打。
+    /// 套打与模板编辑器的打印预览：按 Paper.Render 的实际纸样逐页渲染，所见即所打。
     /// </summary>
     public sealed class PrintPreviewForm : Form
     {
@@ -115,10 +115,10 @@ namespace Talvira
             右栏.Controls.Add(c关闭);
             工具.SizeChanged += delegate
             {
-                int 中 = 工具.GetPreferredSize(new Size(工具.Width, 0)).Height;
-                if (中 < 30) { 中 = 30; }
-                if (工具.Height != 中) { 工具.Height = 中; }
-                int 条高 = 中 + 24;
+                int 工具高 = 工具.GetPreferredSize(new Size(工具.Width, 0)).Height;
+                if (工具高 < 30) { 工具高 = 30; }
+                if (工具.Height != 工具高) { 工具.Height = 工具高; }
+                int 条高 = 工具高 + 24;
                 if (bar.Height != 条高) { bar.Height = 条高; }
             };
 
