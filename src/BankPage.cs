@@ -432,7 +432,7 @@ namespace Talvira
                 }
             }
             _grid.ResumeLayout();
-            GridUtil.Fit(_grid, 64, 360);
+            GridUtil.Fit(_grid, GridUtil.MinWidth, GridUtil.MaxWidth);
             GridUtil.Center(_grid);
             GridUtil.LeftAlign(_grid, "address");
         }

@@ -237,7 +237,7 @@ namespace Talvira
                     列("contract_mu", "合同面积（亩）", 2); 列("confirmed_mu", "确权面积（亩）", 2);
                     列("measured_mu", "实测面积（亩）", 2);
                 }
-                GridUtil.Fit(_grid, 64, 360);
+                GridUtil.Fit(_grid, GridUtil.MinWidth, GridUtil.MaxWidth);
                 GridUtil.Center(_grid);
                 return;
             }
@@ -439,7 +439,7 @@ namespace Talvira
                 }
             }
             _grid.ResumeLayout();
-            GridUtil.Fit(_grid, 64, 360);
+            GridUtil.Fit(_grid, GridUtil.MinWidth, GridUtil.MaxWidth);
             GridUtil.Center(_grid);
             GridUtil.LeftAlign(_grid, "address");
             GridUtil.LeftAlign(_grid, "remark");

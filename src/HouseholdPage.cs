@@ -277,7 +277,7 @@ namespace Talvira {
                     _grid.Rows[i].Cells[c].Value = Json.Get(r, _columns[c]);
             }
             _grid.ResumeLayout();
-            GridUtil.Fit(_grid, 64, 360);
+            GridUtil.Fit(_grid, GridUtil.MinWidth, GridUtil.MaxWidth);
             GridUtil.Center(_grid);
             GridUtil.LeftAlign(_grid, "address");
         }
@@ -363,7 +363,7 @@ namespace Talvira {
                     for (int c = 0; c < cols.Count; c++)
                         g.Rows[i].Cells[c].Value = Json.Get(r, cols[c]);
                 }
-                GridUtil.Fit(g, 64, 360);
+                GridUtil.Fit(g, GridUtil.MinWidth, GridUtil.MaxWidth);
                 GridUtil.Center(g);
                 GridUtil.LeftAlign(g, "address");
 

@@ -388,7 +388,7 @@ namespace Talvira
 
             _grid.ResumeLayout();
 
-            GridUtil.Fit(_grid, 64, 360);
+            GridUtil.Fit(_grid, GridUtil.MinWidth, GridUtil.MaxWidth);
             GridUtil.Center(_grid);          // 表头和正文都水平居中
             // 地址/备注是长文本列，仍然靠左（放在上一行之后，别让它把表头也靠左了）
             string[] longCols = new string[] { "address", "remark", "note", "_bound", "bound" };

@@ -294,7 +294,7 @@ namespace Talvira
                 _grid.Rows[idx].Cells[9].Value = Json.Get(o, "updated_at");
                 _grid.Rows[idx].Cells[10].Value = Json.Get(o, "remark");
             }
-            GridUtil.Fit(_grid, 64, 340);
+            GridUtil.Fit(_grid, GridUtil.MinWidth, 340);
             GridUtil.Center(_grid);
             GridUtil.LeftAlign(_grid, "remark");
             GridUtil.LeftAlign(_grid, "layout");

@@ -133,7 +133,7 @@ namespace Talvira
                     _grid.Rows[i].Cells[5].Value = Json.Get(r, "use_count");
                     _grid.Rows[i].Cells[6].Value = Json.Get(r, "remark");
                 }
-                GridUtil.Fit(_grid, 64, 420);
+                GridUtil.Fit(_grid, GridUtil.MinWidth, 420);
                 GridUtil.Center(_grid);
                 GridUtil.LeftAlign(_grid, "content_brief");
                 GridUtil.LeftAlign(_grid, "remark");
